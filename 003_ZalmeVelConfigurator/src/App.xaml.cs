@@ -127,7 +127,7 @@ public partial class App : Application
         if (ServiceInstalled) return;
         try
         {
-            _host = AgentHostFactory.Create(install: false);
+            _host = AgentHostFactory.Create(windowsService: false);
             await _host.StartAsync();
         }
         catch { }

@@ -27,7 +27,7 @@ public static class ChangeJournal
     /// The whole read-modify-write holds Gate; All() re-enters it on the same thread, which a C#
     /// lock allows.
     /// </summary>
-    public static void Add(string key, string what, string undoExe, string undoArgs)
+    public static void Add(string key, string what, string undoExe = "", string undoArgs = "")
     {
         lock (Gate) { var l = All(); l.Add(new Entry(DateTimeOffset.Now, key, what, undoExe, undoArgs)); Save(l); }
     }

@@ -119,7 +119,7 @@ public sealed class DiagnosticsWorker : BackgroundService
                     continue;
                 }
 
-                var rep = await _runner.RunAsync(trigger, connectivity: true, ct);
+                var rep = await _runner.RunAsync(trigger, autoFix: true, ct);
                 // A run of any kind resets the 6 h periodic clock.
                 lastRun = DateTimeOffset.Now;
                 // The marker is written only after the run, so a crash mid-run repeats first_run

@@ -14,7 +14,7 @@ public static class LocalOverrides
     public sealed record SerialLine(int Baud, int DataBits, string Parity, string StopBits, int Step, bool Confirmed);
 
     /// <summary>Common rate/framing combos to step through.</summary>
-    public static readonly (int Baud, int Bits, string Parity, string Stop)[] Candidates =
+    public static readonly (int baud, int db, string parity, string stop)[] Candidates =
     {
         (9600,8,"none","1"),(19200,8,"none","1"),(38400,8,"none","1"),(115200,8,"none","1"),(4800,8,"none","1"),
         (57600,8,"none","1"),(2400,8,"none","1"),(9600,7,"even","1"),(9600,7,"even","2"),(9600,7,"odd","1"),

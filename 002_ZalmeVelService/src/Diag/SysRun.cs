@@ -8,7 +8,7 @@ public static class SysRun
     /// Returns -1 when the process cannot start, -2 on timeout, otherwise the exit code with stdout
     /// then stderr.
     /// </summary>
-    public static (int Code, string Output) Run(string exe, string args, int timeoutMs = 15000)
+    public static (int code, string output) Run(string exe, string args, int timeoutMs = 15000)
     {
         try
         {

@@ -83,18 +83,19 @@ public sealed class AbbottArchitectDriver : IDriver
                     // The id joins connection, sample, test and raw timestamp, so the same result
                     // sent again gives the same id; a missing timestamp gives an empty segment.
                     results.Add(new NormalizedMessage(
-                        MessageId: $"ABBOTT-{ctx.ConnectionId}-{sample}-{testRaw}-{ts}",
-                        AnalyzerTs: ParseTs(ts),
-                        Kind: qc ? "QC" : "UNKNOWN",
-                        TestCodeRaw: testRaw,
-                        TestName: null,
+                        VendorMessageId: $"ABBOTT-{ctx.ConnectionId}-{sample}-{testRaw}-{ts}",
+                        ObservedAt: ParseTs(ts),
+                        MessageKind: qc ? "QC" : "UNKNOWN",
+                        AnalyzerTestCode: testRaw,
+                        AnalyzerTestName: null,
                         SampleId: sample,
-                        ResultNum: num,
-                        Unit: unit,
-                        RefRange: refR,
-                        Qc: qc ? new QcContext(sample, null, "Abbott") : null,
-                        Ext: null,
-                        SourceProtocol: "ASTM"));
+                        ResultValue: num,
+                        ResultUnit: unit,
+                        ResultFlags: refR,
+                        OperatorId: null,
+                        QcContext: qc ? new QcContext(sample, null, "Abbott") : null,
+                        EventContext: null,
+                        Protocol: "ASTM"));
                     break;
                 }
             }

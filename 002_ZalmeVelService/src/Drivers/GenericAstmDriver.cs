@@ -58,18 +58,19 @@ public sealed class GenericAstmDriver : IDriver
                     // "?" stands in for a missing sample; the ISO "O" timestamp keeps the ids
                     // sortable.
                     results.Add(new NormalizedMessage(
-                        MessageId: $"{ctx.ConnectionId}-{currentSample ?? "?"}-{testRaw}-{ts:O}",
-                        AnalyzerTs: ts,
-                        Kind: isQc ? "QC" : "UNKNOWN",
-                        TestCodeRaw: testRaw,
-                        TestName: null,
+                        VendorMessageId: $"{ctx.ConnectionId}-{currentSample ?? "?"}-{testRaw}-{ts:O}",
+                        ObservedAt: ts,
+                        MessageKind: isQc ? "QC" : "UNKNOWN",
+                        AnalyzerTestCode: testRaw,
+                        AnalyzerTestName: null,
                         SampleId: currentSample,
-                        ResultNum: numeric,
-                        Unit: unit,
-                        RefRange: refR,
-                        Qc: isQc ? new QcContext(currentSample, null) : null,
-                        Ext: null,
-                        SourceProtocol: "ASTM"));
+                        ResultValue: numeric,
+                        ResultUnit: unit,
+                        ResultFlags: refR,
+                        OperatorId: null,
+                        QcContext: isQc ? new QcContext(currentSample, null) : null,
+                        EventContext: null,
+                        Protocol: "ASTM"));
                     break;
                 }
                 default:

@@ -112,11 +112,11 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Mindray haematology: HL7 v2
         new(
             Id: "mindray-bc-hl7", Name: "Mindray BC-5000 / BC-5130 / BC-6000 haematology",
-            Vendor: "Mindray", Protocol: "HL7v2", Direction: "TCP (MLLP), analyzer connects to the LIS",
+            Maker: "Mindray", Protocol: "HL7v2", Link: "TCP (MLLP), analyzer connects to the LIS",
             SenderPattern: @"^BC-?\d{4}",
             ProgramPattern: @"(bc-?5\d{3}|bc-?6\d{3}|mindray.*lis)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 5100,
-            SerialSettings: null,
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 5100,
+            Serial: null,
             AnalyzerSettings: new[]
             {
                 "Setup → LIS: HL7, host IP = LIS PC, port as in the LIS",
@@ -127,7 +127,7 @@ public static class AnalyzerProfiles
             {
                 "QC results are sent only when 'Transmit QC' is enabled on the analyzer",
             },
-            SampleRaw: "MSH|^~\\&|BC-5130|Lab|LIS||20261101093000||ORU^R01|11|Q|2.3.1\r" +
+            SampleQc: "MSH|^~\\&|BC-5130|Lab|LIS||20261101093000||ORU^R01|11|Q|2.3.1\r" +
                        "PID|1\r" +
                        "OBR|1||QC-L2|00001^Automated Count^99MRC\r" +
                        "OBX|1|NM|6690-2^WBC^LN||7.12|10*3/uL|||||F\r",
@@ -139,11 +139,11 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Mindray chemistry: HL7 v2
         new(
             Id: "mindray-bs-hl7", Name: "Mindray BS-200 / BS-240 / BS-480 / BS-800 chemistry",
-            Vendor: "Mindray", Protocol: "HL7v2", Direction: "TCP (MLLP)",
+            Maker: "Mindray", Protocol: "HL7v2", Link: "TCP (MLLP)",
             SenderPattern: @"^BS-?\d{3}",
             ProgramPattern: @"(bs-?\d{3}|mindray.*chem)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 5600,
-            SerialSettings: null,
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 5600,
+            Serial: null,
             AnalyzerSettings: new[]
             {
                 "Communication → LIS: HL7, auto-send results ON",
@@ -153,7 +153,7 @@ public static class AnalyzerProfiles
             {
                 "Calibration results (MSH-16 = 1) are not QC and are not sent",
             },
-            SampleRaw: "MSH|^~\\&|BS-480|Lab|LIS||20261101||ORU^R01|5|P|2.3.1||||2\r" +
+            SampleQc: "MSH|^~\\&|BS-480|Lab|LIS||20261101||ORU^R01|5|P|2.3.1||||2\r" +
                        "PID|1\r" +
                        "OBR|1||1|GLU|||||||||||||H|||||98.2\r",
             SamplePatient: "MSH|^~\\&|BS-480|Lab|LIS||20261101||ORU^R01|6|P|2.3.1||||0\r" +
@@ -164,14 +164,14 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Mindray immunoassay: HL7 v2
         new(
             Id: "mindray-cl-hl7", Name: "Mindray CL-900i / CL-1000i immunoassay",
-            Vendor: "Mindray", Protocol: "HL7v2", Direction: "TCP (MLLP)",
+            Maker: "Mindray", Protocol: "HL7v2", Link: "TCP (MLLP)",
             SenderPattern: @"^CL-?\d{3,4}",
             ProgramPattern: @"(cl-?\d{3,4}i?)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 5700,
-            SerialSettings: null,
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 5700,
+            Serial: null,
             AnalyzerSettings: new[] { "LIS settings: HL7, transmit QC ON" },
             Limitations: Array.Empty<string>(),
-            SampleRaw: "MSH|^~\\&|CL-900i|Lab|LIS||20261101||ORU^R01|9|P|2.3.1||||2\r" +
+            SampleQc: "MSH|^~\\&|CL-900i|Lab|LIS||20261101||ORU^R01|9|P|2.3.1||||2\r" +
                        "PID|1\r" +
                        "OBR|1||2|TSH|||||||||||||M|||||4.1\r",
             SamplePatient: "MSH|^~\\&|CL-900i|Lab|LIS||20261101||ORU^R01|10|P|2.3.1||||0\r" +
@@ -182,14 +182,14 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Erba / Transasia chemistry
         new(
             Id: "erba-em-astm", Name: "Erba EM 200 / EM 360 / Transasia XL chemistry",
-            Vendor: "Erba Mannheim / Transasia", Protocol: "ASTM", Direction: "Serial or TCP, analyzer is the client",
+            Maker: "Erba Mannheim / Transasia", Protocol: "ASTM", Link: "Serial or TCP, analyzer is the client",
             SenderPattern: @"^(EM ?\d{3}|XL[- ]?\d{3,4}|ERBA)",
             ProgramPattern: @"(em-?200|em-?360|erba|transasia|xl-?\d{3,4})",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 6000,
-            SerialSettings: "9600 8-N-1",
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 6000,
+            Serial: "9600 8-N-1",
             AnalyzerSettings: new[] { "Host settings: ASTM, bidirectional, send QC results ON (QC samples are marked with O-13 = Q)" },
             Limitations: new[] { "QC run with a patient-style sample ID is not marked as QC: map it in Control Mapping" },
-            SampleRaw: "H|\\^&|||EM200^2.0|||||LIS||P|E1394-97|20261101093000\r" +
+            SampleQc: "H|\\^&|||EM200^2.0|||||LIS||P|E1394-97|20261101093000\r" +
                        "P|1||||\r" +
                        "O|1|NORM^01||^^^GLU|R|20261101093000|||||N|Q||||||||||||O\r" +
                        "R|1|^^^GLU|98.4|mg/dl|85-115|N||F||20261101093000|20261101093000|EM200\r" +
@@ -203,14 +203,14 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Sysmex haematology
         new(
             Id: "sysmex-xn-astm", Name: "Sysmex XN / XS / XP haematology",
-            Vendor: "Sysmex", Protocol: "ASTM", Direction: "TCP or serial",
+            Maker: "Sysmex", Protocol: "ASTM", Link: "TCP or serial",
             SenderPattern: @"^(XN|XS|XP|XT|KX)-?\d",
             ProgramPattern: @"(sysmex|xn-?\d{2,4}|ips|ws-)",
             // Control samples are transmitted with a sample ID starting with "QC" — a convention of this
             // analyzer family, not a universal rule; override it in Control Mapping when your site's QC
             // IDs differ, or map them explicitly if they are plain patient-style IDs.
-            QcRule: "sample_id_prefix", QcRuleValue: "QC", DefaultPort: 6001,
-            SerialSettings: "9600 8-N-1",
+            QcRule: "sample_id_prefix", QcRuleValue: "QC", TypicalPort: 6001,
+            Serial: "9600 8-N-1",
             AnalyzerSettings: new[]
             {
                 "Host output: ASTM, output QC data ON; QC files are named QC-… by the analyzer",
@@ -219,7 +219,7 @@ public static class AnalyzerProfiles
             {
                 "QC is recognised by the QC- sample id the analyzer gives control files",
             },
-            SampleRaw: "H|\\^&|||XN-550^00-14^^^^AB123||||||||E1394-97\r" +
+            SampleQc: "H|\\^&|||XN-550^00-14^^^^AB123||||||||E1394-97\r" +
                        "P|1\r" +
                        "O|1||^^QC-L1  ^B|^^^^WBC\\^^^^RBC|||||||N||||||||||||||F\r" +
                        "R|1|^^^^WBC^1|7.21|10*3/uL||N||||||20261101093000\r" +
@@ -233,17 +233,17 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- BioSystems chemistry
         new(
             Id: "biosystems-ba-astm", Name: "BioSystems BA200 / BA400 chemistry",
-            Vendor: "BioSystems", Protocol: "ASTM", Direction: "TCP, LIS export",
+            Maker: "BioSystems", Protocol: "ASTM", Link: "TCP, LIS export",
             SenderPattern: @"^BA\d{3}",
             ProgramPattern: @"(biosystems|ba-?200|ba-?400)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 6002,
-            SerialSettings: null,
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 6002,
+            Serial: null,
             AnalyzerSettings: new[]
             {
                 "LIS: ASTM, send controls ON (control id, expiry and lot travel in O user fields)",
             },
             Limitations: Array.Empty<string>(),
-            SampleRaw: "H|\\^&|||BA400^1.0|||||||P|1\r" +
+            SampleQc: "H|\\^&|||BA400^1.0|||||||P|1\r" +
                        "P|1\r" +
                        "O|1|1||^^^GLU|||||||Q||||||||CTRL-N^20271231^LOT77\r" +
                        "R|1|^^^GLU|98.5|mg/dL||N||F\r" +
@@ -257,17 +257,17 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Roche cobas
         new(
             Id: "roche-cobas-astm", Name: "Roche cobas c111 / c311 / e411",
-            Vendor: "Roche", Protocol: "ASTM", Direction: "Serial or TCP",
+            Maker: "Roche", Protocol: "ASTM", Link: "Serial or TCP",
             SenderPattern: @"^(c111|c311|e411|cobas)",
             ProgramPattern: @"(cobas|roche)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 6003,
-            SerialSettings: "9600 8-N-1",
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 6003,
+            Serial: "9600 8-N-1",
             AnalyzerSettings: new[]
             {
                 "Host: ASTM, transmit QC results ON (QC orders carry action code Q)",
             },
             Limitations: Array.Empty<string>(),
-            SampleRaw: "H|\\^&|||c311^1|||||host|RSUPL^BATCH|P|1\r" +
+            SampleQc: "H|\\^&|||c311^1|||||host|RSUPL^BATCH|P|1\r" +
                        "P|1\r" +
                        "O|1|PreciControl N||^^^717^1|R||||||Q\r" +
                        "R|1|^^^717/1/not|5.1|mmol/L||N||F\r" +
@@ -281,11 +281,11 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Snibe Maglumi
         new(
             Id: "snibe-maglumi-astm", Name: "Snibe Maglumi immunoassay",
-            Vendor: "Snibe", Protocol: "ASTM", Direction: "TCP",
+            Maker: "Snibe", Protocol: "ASTM", Link: "TCP",
             SenderPattern: @"^(MAGLUMI|Maglumi)",
             ProgramPattern: @"(maglumi|snibe)",
-            QcRule: "sample_id_prefix", QcRuleValue: "QC", DefaultPort: 6004,
-            SerialSettings: null,
+            QcRule: "sample_id_prefix", QcRuleValue: "QC", TypicalPort: 6004,
+            Serial: null,
             AnalyzerSettings: new[]
             {
                 "LIS: ASTM; give controls sample ids starting with QC (or map them in Control Mapping)",
@@ -294,7 +294,7 @@ public static class AnalyzerProfiles
             {
                 "The analyzer does not flag controls itself: they are recognised by sample id",
             },
-            SampleRaw: "H|\\^&||PSWD|Maglumi 800|||||Lis||P|E1394-97|20261101\r" +
+            SampleQc: "H|\\^&||PSWD|Maglumi 800|||||Lis||P|E1394-97|20261101\r" +
                        "P|1\r" +
                        "O|1|QC-TSH-L1||^^^TSH\r" +
                        "R|1|^^^TSH|1.92|uIU/mL||N||F\r" +
@@ -308,17 +308,17 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Abbott Architect / Alinity
         new(
             Id: "abbott-architect-astm", Name: "Abbott Architect ci / i1000",
-            Vendor: "Abbott", Protocol: "ASTM", Direction: "Serial or TCP",
+            Maker: "Abbott", Protocol: "ASTM", Link: "Serial or TCP",
             SenderPattern: @"^(ARCHITECT|i1000|ci\d{4})",
             ProgramPattern: @"(architect|abbott)",
-            QcRule: "analyzer_flag", QcRuleValue: null, DefaultPort: 6005,
-            SerialSettings: "9600 8-N-1",
+            QcRule: "analyzer_flag", QcRuleValue: null, TypicalPort: 6005,
+            Serial: "9600 8-N-1",
             AnalyzerSettings: new[]
             {
                 "Host interface: ASTM, transmit QC results ON (QC orders action code Q)",
             },
             Limitations: Array.Empty<string>(),
-            SampleRaw: "H|\\^&|||ARCHITECT^8.1|||||||P|1\r" +
+            SampleQc: "H|\\^&|||ARCHITECT^8.1|||||||P|1\r" +
                        "P|1\r" +
                        "O|1|CONTROL L||^^^160^TSH^UNDILUTED^P|||||||Q\r" +
                        "R|1|^^^160^TSH^UNDILUTED^P^^F|1.1|uIU/mL||N||F\r" +
@@ -332,17 +332,17 @@ public static class AnalyzerProfiles
         // ------------------------------------------------------------- Horiba Yumizen / Pentra
         new(
             Id: "horiba-yumizen-astm", Name: "Horiba Yumizen / Pentra haematology",
-            Vendor: "Horiba", Protocol: "ASTM", Direction: "Serial or TCP",
+            Maker: "Horiba", Protocol: "ASTM", Link: "Serial or TCP",
             SenderPattern: @"^(YUMIZEN|PENTRA|H\d{3})",
             ProgramPattern: @"(horiba|yumizen|pentra|abx)",
-            QcRule: "sample_id_prefix", QcRuleValue: "QC", DefaultPort: 6006,
-            SerialSettings: "9600 8-N-1",
+            QcRule: "sample_id_prefix", QcRuleValue: "QC", TypicalPort: 6006,
+            Serial: "9600 8-N-1",
             AnalyzerSettings: new[]
             {
                 "Host: ASTM, send control results ON; controls use QC… / CTRL… sample ids",
             },
             Limitations: Array.Empty<string>(),
-            SampleRaw: "H|\\^&|||YUMIZEN H500|||||||P|1\r" +
+            SampleQc: "H|\\^&|||YUMIZEN H500|||||||P|1\r" +
                        "P|1\r" +
                        "O|1|CTRL-N||^^^WBC\r" +
                        "R|1|^^^WBC|7.0|10*3/uL||N||F\r" +

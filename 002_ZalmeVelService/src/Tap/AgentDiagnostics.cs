@@ -11,6 +11,8 @@ public sealed class AgentDiagnostics
 {
     private readonly ConcurrentDictionary<long, ListenerDiag> _listeners = new();
     private readonly ConcurrentQueue<DiagEvent> _events = new();
+    /// <summary>Options the snapshot is read back with; ListenerDiag.ToDto already names its fields.</summary>
+    public static readonly System.Text.Json.JsonSerializerOptions Json = new();
 
     // ── Delivery accounting for this PC ──────────────────────────────────────
     public long SavedOnPc;

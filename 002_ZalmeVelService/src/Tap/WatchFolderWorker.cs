@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using ZalmeVel.Core.Protocol;
 
 namespace ZalmeVel.Service.Tap;
 

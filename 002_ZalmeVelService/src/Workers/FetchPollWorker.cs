@@ -115,7 +115,7 @@ public sealed class FetchPollWorker : BackgroundService
         // Missing fields fall back to QC, SAMPLE_ID and then sample_id; an empty identifier is
         // passed on for the driver to accept or reject.
         var payload = new FetchRequestPayload(
-            FetchId: req.id,
+            FetchRequestId: req.id,
             FetchKind: req.fetch_kind ?? "QC",
             IdentifierType: req.identifier_type ?? "SAMPLE_ID",
             IdentifierValue: req.identifier_value ?? req.sample_id ?? "");

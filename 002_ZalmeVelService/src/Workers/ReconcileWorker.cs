@@ -38,7 +38,7 @@ public sealed class ReconcileWorker : BackgroundService
     {
         // Without registration no server call is made and 0 is reported.
         if (!_diag.Registered) return 0;
-        var sent = RawForwarder.SentUids();        // (uid, raw) pairs
+        var sent = RawForwarder.SentUids();        // (uid, spool file) pairs
         if (sent.Count == 0) return 0;
 
         int requeued = 0;
@@ -46,12 +46,12 @@ public sealed class ReconcileWorker : BackgroundService
         // later one fails.
         foreach (var chunk in sent.Chunk(2000))
         {
-            var missing = await _api.ReconcileAsync(chunk.Select(x => x.Uid).ToList(), ct);
+            var missing = await _api.ReconcileAsync(chunk.Select(x => x.uid).ToList(), ct);
             // Returns without updating LastReconcileAt, so a partial run does not look completed.
             if (missing == null) return requeued;   // no answer: retry next pass
             var missingSet = missing.ToHashSet();
             // Only pairs the server named are resent, matched by uid.
-            requeued += _fwd.Requeue(chunk.Where(x => missingSet.Contains(x.Uid)).Select(x => x.Raw));
+            requeued += _fwd.Requeue(chunk.Where(x => missingSet.Contains(x.uid)).Select(x => x.path));
         }
         _diag.LastReconcileAt = DateTimeOffset.Now;
         _diag.LastReconcileRequeued = requeued;
