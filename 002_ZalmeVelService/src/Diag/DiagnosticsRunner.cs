@@ -260,7 +260,7 @@ public sealed class DiagnosticsRunner
                 {
                     fixPort = NetScan.FreePort(rows, passthroughPort);
                     passthroughPort = fixPort + 1;
-                    if (confident) portChanges.Add(new { type = "port_change", client_program = f.ClientProgram, host = "127.0.0.1", port = f.LisPort, to = fixPort, program = f.LisProgram });
+                    if (confident) portChanges.Add(new { type = "port_change", program = f.ClientProgram, host = "127.0.0.1", from = f.LisPort, to = fixPort, lis_program = f.LisProgram });
                 }
                 analyzers.Add(new() { ["key"] = $"pc:{f.ClientProgram}:{f.LisPort}", ["kind"] = "same_pc", ["client_program"] = f.ClientProgram, ["lis_port"] = f.LisPort, ["lis_program"] = f.LisProgram, ["method"] = how, ["agent_port"] = fixPort,
                     ["confidence"] = confident ? "high" : "low" });
@@ -511,7 +511,7 @@ public sealed class DiagnosticsRunner
                     // subnet when that subnet is known. Otherwise it is the address that has a
                     // gateway, then the first address, then a placeholder text.
                     var channel = BestLocalIp(privIps, analyzerIp);
-                    instructions.Add(new { connection_id = c.ConnectionId, name, channel, agent_port = c.ListenPort });
+                    instructions.Add(new { connection_id = c.ConnectionId, name, host_ip = channel, port = c.ListenPort });
                     if (evLink is not null)
                         suggestions.Add(new { type = "zero_touch", connection_id = c.ConnectionId, channel = evLink.AnalyzerIp, direction = evLink.Direction, eth_in_port = evLink.Direction == "inbound" ? evLink.LocalPort : 0, eth_out_port = evLink.Direction == "outbound" ? evLink.AnalyzerPort : 0, program = evLink.Process });
                     checks.Add(new("analyzer", "warn", $"{name}: analyzer has not connected yet",

@@ -61,8 +61,8 @@ public sealed class StatusReporter : BackgroundService
             // A plain-words summary for the tray.
             summary = _diag.Summary(),
             // Live diagnostics of the agent's connections and uploads.
-            agent = _diag.Snapshot(),
-            updated_at = DateTimeOffset.Now,
+            bridge = _diag.Snapshot(),
+            written_at = DateTimeOffset.Now,
             agent_version = ThisAssembly.Version,
             update = _sp.GetService<UpdateState>()?.Snapshot(),
             device_id = Environment.MachineName,

@@ -59,5 +59,5 @@ public sealed class UpdateState
     /// </summary>
     public void MarkFailed(string v, string why) { _recs[v] = new Rec(false, null, DateTimeOffset.Now, why); Save(); LastError = why; }
 
-    public object Snapshot() => new { version = Offered?.version, phase = Phase, error = LastError, result = LastResult };
+    public object Snapshot() => new { offered = Offered?.version, phase = Phase, error = LastError, result = LastResult };
 }

@@ -1,0 +1,207 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ZalmeVel.Outbox;
+using ZalmeVel.Service;
+using ZalmeVel.Service.Cloud;
+using ZalmeVel.Service.Control;
+using ZalmeVel.Service.Tap;
+using ZalmeVel.Service.Workers;
+
+namespace ZalmeVel.Tests;
+
+/// <summary>The Configurator's requests through ControlPipe.SendAsync to a running pipe (J2-J4, J14-J19).</summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class ControlPipeTests : IDisposable
+{
+    private readonly TempDataDir _dir = new();
+    private readonly CloudPeer _cloud = new();
+    private readonly TokenStore _tokens;
+    private readonly ControlPipe _pipe;
+
+    public ControlPipeTests()
+    {
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
+        File.WriteAllText(AgentPaths.Endpoint, _cloud.Base);
+        _tokens = new TokenStore();
+        _pipe = new ControlPipe(_tokens, new TalvaVioApiClient(_tokens), NullLogger<ControlPipe>.Instance);
+        _pipe.StartAsync(default).Wait();
+    }
+
+    public void Dispose() { _pipe.StopAsync(default).Wait(); _cloud.Dispose(); _dir.Dispose(); }
+
+    private static async Task<JsonElement> Ask(object request)
+    {
+        using var d = await ControlPipe.SendAsync(request, TimeSpan.FromSeconds(5));
+        return d.RootElement.Clone();
+    }
+
+    private static bool Ok(JsonElement r) => r.GetProperty("ok").GetBoolean();
+
+    [Fact]
+    public async Task Ping_and_register_store_the_token_and_forget_the_old_lab()
+    {
+        var pin = Path.Combine(AgentPaths.SecureDir, "config-signed.json");
+        var verified = Path.Combine(AgentPaths.SecureDir, "verified.json");
+        File.WriteAllText(pin, "{}");
+        File.WriteAllText(verified, "{}");
+
+        var ping = await Ask(new { action = "ping" });
+        Assert.True(Ok(ping));
+        Assert.False(ping.GetProperty("registered").GetBoolean());
+        Assert.Equal(_cloud.Base, ping.GetProperty("api_base").GetString());
+
+        var refused = await Ask(new { action = "register", code = "WRONG" });
+        Assert.False(Ok(refused));
+        Assert.Contains("422", refused.GetProperty("error").GetString());
+        Assert.Null(_tokens.Read());
+
+        var reg = await Ask(new { action = "register", code = "GOOD-CODE" });
+        Assert.True(Ok(reg));
+        Assert.Equal(42, reg.GetProperty("agent_id").GetInt64());
+        Assert.Equal("tok-1", _tokens.Read());
+        Assert.False(File.Exists(pin));
+        Assert.False(File.Exists(verified));
+        Assert.True((await Ask(new { action = "ping" })).GetProperty("registered").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Set_endpoint_saves_only_a_trusted_address()
+    {
+        Assert.True(Ok(await Ask(new { action = "set_endpoint", api_base = "http://127.0.0.1:9/api/v1/" })));
+        Assert.Equal("http://127.0.0.1:9/api/v1/", File.ReadAllText(AgentPaths.Endpoint));
+
+        var refused = await Ask(new { action = "set_endpoint", api_base = "https://example.org/api/v1/" });
+        Assert.False(Ok(refused));
+        Assert.Contains("not a talvavio.com address", refused.GetProperty("error").GetString());
+        Assert.Equal("http://127.0.0.1:9/api/v1/", File.ReadAllText(AgentPaths.Endpoint));
+    }
+
+    [Fact]
+    public async Task Each_signal_action_is_taken_once_by_its_worker()
+    {
+        foreach (var (action, take) in new (string, Func<bool>)[] {
+                     ("diagnostics", ControlSignals.TakeDiagnostics), ("verify", ControlSignals.TakeVerify),
+                     ("undo", ControlSignals.TakeUndo), ("support_bundle", ControlSignals.TakeSupportBundle),
+                     ("update_now", ControlSignals.TakeUpdateNow) })
+        {
+            Assert.True(Ok(await Ask(new { action })), action);
+            Assert.True(take(), action);
+            Assert.False(take(), action);
+        }
+    }
+
+    [Fact]
+    public async Task Unknown_or_unreadable_requests_are_refused_and_no_agent_throws()
+    {
+        Assert.Contains("unknown action", (await Ask(new { action = "format_disk" })).GetProperty("error").GetString());
+        Assert.False(Ok(await Ask("not an object")));
+        Assert.True(Ok(await Ask(new { action = "ping" })));   // still serving after refusals
+
+        await _pipe.StopAsync(default);
+        await Assert.ThrowsAnyAsync<Exception>(() => ControlPipe.SendAsync(new { action = "ping" }, TimeSpan.FromMilliseconds(500)));
+    }
+
+    [Fact]
+    public async Task Support_file_holds_the_agent_state_and_no_payload_folders()
+    {
+        _tokens.Write("tok-1");
+        var expected = new[] { "public/status.json", "public/diagnostics.json", "public/logs/agent-2.log", "changes.json", "serial-overrides.json" };
+        foreach (var f in expected.Concat(["public/logs/agent-1.log", "outbox.db", "spool/1.json", "spool/capture/1.bin", "secure/poct-inbox/1/r.xml"]))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_dir.Dir, f))!);
+            File.WriteAllText(Path.Combine(_dir.Dir, f), "x");
+        }
+        File.SetLastWriteTimeUtc(Path.Combine(_dir.Dir, "public/logs/agent-1.log"), DateTime.UtcNow.AddDays(-1));
+        var diag = new AgentDiagnostics();
+        using var worker = new SupportBundleWorker(new TalvaVioApiClient(_tokens), diag);
+        await worker.StartAsync(default);
+
+        Assert.True(Ok(await Ask(new { action = "support_bundle" })));
+        for (var i = 0; i < 80 && diag.SupportBundleInfo is null; i++) await Task.Delay(100);
+        await worker.StopAsync(default);
+
+        Assert.NotNull(_cloud.Support);
+        using var zip = new ZipArchive(new MemoryStream(_cloud.Support!));
+        Assert.Equal(expected.Order(), zip.Entries.Select(e => e.FullName).Order());
+        Assert.Contains("ok = True", diag.SupportBundleInfo!.ToString());
+    }
+
+    [Fact]
+    public async Task Status_file_holds_the_keys_the_tray_and_window_read()
+    {
+        var services = new ServiceCollection()
+            .AddDbContext<OutboxContext>(o => o.UseSqlite("Data Source=" + AgentPaths.Db))
+            .AddSingleton(new UpdateState
+            {
+                Offered = new UpdateOffer("2.0.0", "", "", false, "01:00", "04:00", "", "stable"),
+                Phase = "2.0.0 ready; waiting for the update window",
+            })
+            .BuildServiceProvider();
+        using (var scope = services.CreateScope()) scope.ServiceProvider.GetRequiredService<OutboxContext>().Database.EnsureCreated();
+        var diag = new AgentDiagnostics { Registered = true, Hold = [new QcHold("1", "Glucose L1 above 3SD", "today")] };
+        diag.For(7, "Analyzer");
+        using var reporter = new StatusReporter(new ConnectionSnapshot(), services, NullLogger<StatusReporter>.Instance, diag);
+        await reporter.StartAsync(default);
+        for (var i = 0; i < 50 && !File.Exists(StatusReporter.Path); i++) await Task.Delay(100);
+        await reporter.StopAsync(default);
+
+        var json = File.ReadAllText(StatusReporter.Path);
+        var root = JsonDocument.Parse(json).RootElement;
+        var bridge = root.GetProperty("bridge");
+        Assert.Equal("Glucose L1 above 3SD", bridge.GetProperty("hold")[0].GetProperty("text").GetString());
+        var listener = bridge.GetProperty("listeners")[0];
+        Assert.Equal(0, listener.GetProperty("qc_forwarded").GetInt64() + listener.GetProperty("messages_seen").GetInt64());
+        var pipeline = bridge.GetProperty("pipeline");
+        Assert.Equal(0, pipeline.GetProperty("stored").GetInt64() + pipeline.GetProperty("duplicates").GetInt64());
+        Assert.False(pipeline.GetProperty("ready").GetBoolean());
+        Assert.True(root.GetProperty("written_at").TryGetDateTimeOffset(out _));
+        Assert.Equal("2.0.0", root.GetProperty("update").GetProperty("offered").GetString());
+        Assert.Contains("ready", root.GetProperty("update").GetProperty("phase").GetString());
+        Assert.Equal(JsonValueKind.Array, root.GetProperty("summary").ValueKind);
+        Assert.Matches("\"registered\":\\s*true", json);
+    }
+
+    /// <summary>The cloud on 127.0.0.1: answers agent/register (GOOD-CODE only) and keeps the support zip.</summary>
+    private sealed class CloudPeer : IDisposable
+    {
+        private readonly HttpListener _http = new();
+        public string Base { get; }
+        public byte[]? Support { get; private set; }
+
+        public CloudPeer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/v1/";
+            probe.Stop();
+            _http.Prefixes.Add(Base);
+            _http.Start();
+            _ = Task.Run(async () => { while (_http.IsListening) try { Answer(await _http.GetContextAsync()); } catch { } });
+        }
+
+        private void Answer(HttpListenerContext c)
+        {
+            var body = new MemoryStream();
+            c.Request.InputStream.CopyTo(body);
+            var reply = "{}";
+            if (c.Request.Url!.AbsolutePath.EndsWith("agent/register"))
+            {
+                if (Encoding.UTF8.GetString(body.ToArray()).Contains("\"GOOD-CODE\""))
+                    reply = """{"pc_agent_instance_id":42,"lab_id":1,"machine_name":"pc","token":"tok-1","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":60}""";
+                else c.Response.StatusCode = 422;
+            }
+            else if (c.Request.Url.AbsolutePath.EndsWith("agent/support")) Support = body.ToArray();
+            c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
+            c.Response.Close();
+        }
+
+        public void Dispose() => _http.Close();
+    }
+}
