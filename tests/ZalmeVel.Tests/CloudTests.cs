@@ -1,0 +1,212 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ZalmeVel.Core;
+using ZalmeVel.Outbox;
+using ZalmeVel.Service;
+using ZalmeVel.Service.Cloud;
+using ZalmeVel.Service.Tap;
+using ZalmeVel.Service.Workers;
+
+namespace ZalmeVel.Tests;
+
+/// <summary>The agent's cloud calls against a peer on 127.0.0.1 that the test plays.</summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class CloudTests : IDisposable
+{
+    private readonly TempDataDir _dir = new();
+    private readonly Peer _peer = new();
+    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
+
+    public CloudTests()
+    {
+        // How a run points the agent at a cloud of its own: the trusted-host setting and the saved address.
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
+        File.WriteAllText(AgentPaths.Endpoint, _peer.Base);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
+        _peer.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _dir.Dispose();
+    }
+
+    [Fact]
+    public async Task Register_then_heartbeat_with_the_stored_token()
+    {
+        _peer.Answer = (path, _) => path == "/agent/register"
+            ? (200, """{"pc_agent_instance_id":41,"lab_id":2,"machine_name":"pc","token":"tok-41","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":30}""")
+            : (200, """{"server_time":"now","pc_agent_instance_id":41,"connections":[],"pending_fetch_requests":3,"next_heartbeat_in_seconds":30,"verify_request":true,"diag_request_id":7,"hold":[{"entry_id":"e1","text":"lot on hold","at":"today"}]}""");
+        var tokens = new TokenStore();
+        var api = new TalvaVioApiClient(tokens);
+
+        var reg = await api.RegisterAsync("ABC123");
+        tokens.Write(reg.token);
+        var hb = await api.HeartbeatAsync("1.0.0", 2, CancellationToken.None);
+
+        Assert.Equal(41, reg.pc_agent_instance_id);
+        var got = _peer.Got.ToArray();
+        Assert.Equal(("/agent/register", null), (got[0].Path, got[0].Auth));
+        Assert.Equal("ABC123", (string?)JsonNode.Parse(got[0].Body)!["code"]);
+        Assert.Equal(("/agent/heartbeat", "Bearer tok-41"), (got[1].Path, got[1].Auth));
+        Assert.Equal(2, (int?)JsonNode.Parse(got[1].Body)!["connection_count"]);
+        Assert.True(hb!.verify_request);
+        Assert.Equal((3, 7L, "lot on hold"), (hb.pending_fetch_requests, hb.diag_request_id, hb.hold![0].text));
+    }
+
+    [Fact]
+    public async Task Revoked_token_says_401_and_no_token_or_untrusted_address_is_never_sent()
+    {
+        _peer.Answer = (_, _) => (401, """{"error":"token revoked"}""");
+        var tokens = new TokenStore();
+        var api = new TalvaVioApiClient(tokens);
+        tokens.Write("revoked");
+
+        var revoked = await Assert.ThrowsAsync<HttpRequestException>(() => api.HeartbeatAsync("1.0.0", 0, CancellationToken.None));
+        Assert.Contains("401", revoked.Message);   // what HeartbeatWorker and DiagnosticsRunner look for
+
+        File.WriteAllText(AgentPaths.Endpoint, _peer.Base.Replace("127.0.0.1", "localhost"));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => api.HeartbeatAsync("1.0.0", 0, CancellationToken.None));
+        Assert.Contains("refused", refused.Message);
+
+        File.WriteAllText(AgentPaths.Endpoint, _peer.Base);
+        tokens.Write("");
+        var none = await Assert.ThrowsAsync<InvalidOperationException>(() => api.PollFetchRequestsAsync(CancellationToken.None));
+        Assert.Contains("not registered", none.Message);
+        Assert.Single(_peer.Got);
+    }
+
+    [Fact]
+    public async Task Flush_marks_rows_by_their_receipts_and_sets_rejected_aside()
+    {
+        // The row's connection id picks the receipt; connection 4 gets none.
+        string[] receipts = ["", "stored", "duplicate", "rejected"];
+        _peer.Answer = (_, body) => (200, JsonSerializer.Serialize(new
+        {
+            results = JsonNode.Parse(body)!["messages"]!.AsArray()
+                .Where(m => (int)m!["analyzerConnectionId"]! < 4)
+                .Select(m => new { uid = (string?)m!["uid"], receipt = receipts[(int)m!["analyzerConnectionId"]!] }),
+        }));
+        new TokenStore().Write("tok");
+        var sp = new ServiceCollection()
+            .AddDbContext<OutboxContext>(o => o.UseSqlite("Data Source=" + AgentPaths.Db))
+            .BuildServiceProvider();
+        using (var scope = sp.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<OutboxContext>();
+            db.Database.EnsureCreated();
+            var qc = new NormalizedMessage("v1", DateTimeOffset.Now, MessageKinds.Qc, "GLU", null, "QC1", 5.1m,
+                "mmol/L", null, null, null, null, Protocols.Astm);
+            for (int c = 1; c <= 4; c++)
+                db.Rows.Add(new OutboxRow { AnalyzerConnectionId = c, Protocol = "ASTM", RawPayload = "raw",
+                    NormalizedJson = JsonSerializer.Serialize(new[] { qc }), ReceivedAt = DateTimeOffset.UtcNow });
+            db.SaveChanges();
+        }
+        var worker = new OutboxFlushWorker(sp, new TalvaVioApiClient(new TokenStore()),
+            NullLogger<OutboxFlushWorker>.Instance, new AgentDiagnostics());
+
+        await worker.StartAsync(CancellationToken.None);
+        List<OutboxRow> rows = [];
+        await Until(() =>
+        {
+            using var scope = sp.CreateScope();
+            rows = scope.ServiceProvider.GetRequiredService<OutboxContext>().Rows.AsNoTracking().OrderBy(r => r.Id).ToList();
+            return rows[0].FlushedAt is not null;
+        });
+        await worker.StopAsync(CancellationToken.None);
+
+        Assert.Equal(("/agent/messages", "Bearer tok"), (_peer.Got.First().Path, _peer.Got.First().Auth));
+        Assert.All(rows.Take(3), r => Assert.NotNull(r.FlushedAt));
+        Assert.Equal("rejected", rows[2].LastError);
+        Assert.Contains("rejected by talvavio.com", File.ReadAllText(Assert.Single(Directory.GetFiles(AgentPaths.Rejected, "*-outbox-3.json"))));
+        // No receipt: the row stays in the backlog for another try.
+        Assert.Null(rows[3].FlushedAt);
+        Assert.Equal("some results not stored yet", rows[3].LastError);
+    }
+
+    [Fact]
+    public async Task Forwarder_keeps_an_item_without_receipt_and_moves_it_to_sent_once_stored()
+    {
+        _peer.Answer = (_, _) => (200, """{"ok":true}""");
+        new TokenStore().Write("tok");
+        var diag = new AgentDiagnostics();
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var fwd = new RawForwarder(new TokenStore(), http, diag, NullLogger<RawForwarder>.Instance);
+        var spool = Path.Combine(AgentPaths.BaseDir, "spool");
+        RawForwarder.SpoolItem Item(string uid) =>
+            new(9, "astm", "R|1|^^^GLU|5.1", "tap", _peer.Base + "ingest", DateTimeOffset.Now) { uid = uid };
+
+        await fwd.StartAsync(CancellationToken.None);
+        Assert.True(fwd.Enqueue(Item("u1")));
+        await Until(() => diag.LastIngestResult is not null);
+        Assert.Single(Directory.GetFiles(spool, "*.json"));
+
+        _peer.Answer = (_, body) => (200, $$"""{"receipt":"stored","uid":"{{JsonNode.Parse(body)!["uid"]}}"}""");
+        Assert.True(fwd.Enqueue(Item("u2")));   // wakes the forwarder out of its back-off
+        await Until(() => Directory.GetFiles(spool, "*.json").Length == 0);
+        await fwd.StopAsync(CancellationToken.None);
+
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(spool, "sent"), "*.json").Length);
+        // u1 was kept and sent again, ahead of the newer u2.
+        Assert.Equal(["u1", "u1", "u2"], _peer.Got.Select(g => (string?)JsonNode.Parse(g.Body)!["uid"]));
+        var last = _peer.Got.Last();
+        Assert.Equal(("/ingest", "Bearer tok"), (last.Path, last.Auth));
+        Assert.Equal("R|1|^^^GLU|5.1", (string?)JsonNode.Parse(last.Body)!["raw"]);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        var end = DateTime.UtcNow.AddSeconds(5);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met within 5 s");
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>The cloud's side, played on 127.0.0.1: answers each request with Answer and keeps what it got.</summary>
+    private sealed class Peer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public string Base { get; }
+        public Func<string, string, (int Status, string Body)> Answer = (_, _) => (200, "{}");
+        public readonly ConcurrentQueue<(string Path, string? Auth, string Body)> Got = new();
+
+        public Peer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            _listener.Prefixes.Add(Base);
+            _listener.Start();
+            _ = Task.Run(Serve);
+        }
+
+        private async Task Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext c;
+                try { c = await _listener.GetContextAsync(); } catch { return; }
+                var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
+                Got.Enqueue((c.Request.Url!.AbsolutePath, c.Request.Headers["Authorization"], body));
+                var (status, text) = Answer(c.Request.Url.AbsolutePath, body);
+                c.Response.StatusCode = status;
+                c.Response.ContentType = "application/json";
+                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+                c.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}
