@@ -86,9 +86,9 @@ public sealed class MindrayBcDriver : IDriver
                     var flag = AstmFields.At(f, 6);
                     var ts   = AstmFields.At(f, 12);
 
-                    // Value uses the current culture's decimal parsing; text that does not parse
+                    // Value is read with '.' as the decimal point on any PC; text that does not parse
                     // gives a null value but the result is still emitted.
-                    decimal? value = decimal.TryParse(raw, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
 
                     // The ID joins connection, sample, test and timestamp; two R records with the
                     // same test and timestamp in one sample give the same ID.

@@ -110,7 +110,7 @@ public sealed class RocheCobasDriver : IDriver
                     var ts   = AstmFields.At(f, 12);
 
                     // Unparsable values become null while the result is still emitted.
-                    decimal? value = decimal.TryParse(raw, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
 
                     // Records sharing sample, test and timestamp produce the same ID.
                     outList.Add(new NormalizedMessage(

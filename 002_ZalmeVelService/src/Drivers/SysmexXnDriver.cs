@@ -120,7 +120,7 @@ public sealed class SysmexXnDriver : IDriver
                     var ts   = AstmFields.At(f, 12);
 
                     // Values that do not parse are kept as null rather than dropping the result.
-                    decimal? value = decimal.TryParse(raw, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
 
                     outList.Add(new NormalizedMessage(
                         $"SYSMEX-{ctx.ConnectionId}-{currentSampleId}-{test}-{ts}",

@@ -64,7 +64,7 @@ public sealed class TosohG8Driver : IDriver
                     var unit = AstmFields.At(f, 4);
                     var ts   = AstmFields.At(f, 12);
                     // Unparsable values become null; no flag field is read for this analyzer.
-                    decimal? value = decimal.TryParse(raw, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
 
                     // Results with the same sample, test and timestamp share one ID.
                     outList.Add(new NormalizedMessage(
