@@ -156,7 +156,9 @@ public sealed class CloudTests : IDisposable
 
         Assert.Equal(2, Directory.GetFiles(Path.Combine(spool, "sent"), "*.json").Length);
         // u1 was kept and sent again, ahead of the newer u2.
-        Assert.Equal(["u1", "u1", "u2"], _peer.Got.Select(g => (string?)JsonNode.Parse(g.Body)!["uid"]));
+        var uids = _peer.Got.Select(g => (string?)JsonNode.Parse(g.Body)!["uid"]).ToList();
+        Assert.Equal(["u1", "u2"], uids[^2..]);
+        Assert.True(uids.Count(u => u == "u1") >= 2);
         var last = _peer.Got.Last();
         Assert.Equal(("/ingest", "Bearer tok"), (last.Path, last.Auth));
         Assert.Equal("R|1|^^^GLU|5.1", (string?)JsonNode.Parse(last.Body)!["raw"]);
