@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
@@ -21,7 +17,7 @@ namespace ZalmeVel.Tests;
 public sealed class CloudTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
-    private readonly Peer _peer = new();
+    private readonly CloudPeer _peer = new();
     private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
 
     public CloudTests()
@@ -115,7 +111,7 @@ public sealed class CloudTests : IDisposable
 
         await worker.StartAsync(CancellationToken.None);
         List<OutboxRow> rows = [];
-        await Until(() =>
+        await CloudPeer.Until(() =>
         {
             using var scope = sp.CreateScope();
             rows = scope.ServiceProvider.GetRequiredService<OutboxContext>().Rows.AsNoTracking().OrderBy(r => r.Id).ToList();
@@ -146,12 +142,12 @@ public sealed class CloudTests : IDisposable
 
         await fwd.StartAsync(CancellationToken.None);
         Assert.True(fwd.Enqueue(Item("u1")));
-        await Until(() => diag.LastIngestResult is not null);
+        await CloudPeer.Until(() => diag.LastIngestResult is not null);
         Assert.Single(Directory.GetFiles(spool, "*.json"));
 
         _peer.Answer = (_, body) => (200, $$"""{"receipt":"stored","uid":"{{JsonNode.Parse(body)!["uid"]}}"}""");
         Assert.True(fwd.Enqueue(Item("u2")));   // wakes the forwarder out of its back-off
-        await Until(() => Directory.GetFiles(spool, "*.json").Length == 0);
+        await CloudPeer.Until(() => Directory.GetFiles(spool, "*.json").Length == 0);
         await fwd.StopAsync(CancellationToken.None);
 
         Assert.Equal(2, Directory.GetFiles(Path.Combine(spool, "sent"), "*.json").Length);
@@ -164,51 +160,27 @@ public sealed class CloudTests : IDisposable
         Assert.Equal("R|1|^^^GLU|5.1", (string?)JsonNode.Parse(last.Body)!["raw"]);
     }
 
-    private static async Task Until(Func<bool> done)
+    [Fact]
+    public async Task Reconcile_moves_back_into_the_spool_what_the_cloud_says_it_misses()
     {
-        var end = DateTime.UtcNow.AddSeconds(5);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met within 5 s");
-            await Task.Delay(50);
-        }
-    }
+        _peer.Answer = (_, _) => (200, """{"missing":["u2"]}""");
+        new TokenStore().Write("tok");
+        var diag = new AgentDiagnostics { Registered = true };
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var fwd = new RawForwarder(new TokenStore(), http, diag, NullLogger<RawForwarder>.Instance);
+        var sent = Path.Combine(AgentPaths.BaseDir, "spool", "sent");
+        Directory.CreateDirectory(sent);
+        foreach (var uid in new[] { "u1", "u2" })
+            File.WriteAllText(Path.Combine(sent, $"20261201120000000-{uid}.json"), JsonSerializer.Serialize(
+                new RawForwarder.SpoolItem(9, "astm", "R|1", "tap", _peer.Base + "ingest", DateTimeOffset.Now) { uid = uid }));
 
-    /// <summary>The cloud's side, played on 127.0.0.1: answers each request with Answer and keeps what it got.</summary>
-    private sealed class Peer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public string Base { get; }
-        public Func<string, string, (int Status, string Body)> Answer = (_, _) => (200, "{}");
-        public readonly ConcurrentQueue<(string Path, string? Auth, string Body)> Got = new();
+        var requeued = await new ReconcileWorker(new TalvaVioApiClient(new TokenStore()), fwd, diag,
+            NullLogger<ReconcileWorker>.Instance).RunOnce(CancellationToken.None);
 
-        public Peer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Base);
-            _listener.Start();
-            _ = Task.Run(Serve);
-        }
-
-        private async Task Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext c;
-                try { c = await _listener.GetContextAsync(); } catch { return; }
-                var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
-                Got.Enqueue((c.Request.Url!.AbsolutePath, c.Request.Headers["Authorization"], body));
-                var (status, text) = Answer(c.Request.Url.AbsolutePath, body);
-                c.Response.StatusCode = status;
-                c.Response.ContentType = "application/json";
-                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
-                c.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
+        Assert.Equal(1, requeued);
+        Assert.Equal(["u1", "u2"], JsonSerializer.Deserialize<string[]>(JsonNode.Parse(_peer.Got.Single().Body)!["uids"]!.ToJsonString())!.Order());
+        Assert.Equal("20261201120000000-u2.json", Path.GetFileName(Assert.Single(Directory.GetFiles(Path.Combine(AgentPaths.BaseDir, "spool"), "*.json"))));
+        Assert.Equal("20261201120000000-u1.json", Path.GetFileName(Assert.Single(Directory.GetFiles(sent, "*.json"))));
+        Assert.Equal(1, diag.LastReconcileRequeued);
     }
 }

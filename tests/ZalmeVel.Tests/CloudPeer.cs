@@ -1,0 +1,55 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace ZalmeVel.Tests;
+
+/// <summary>The cloud's side, played on 127.0.0.1: answers each request with Answer and keeps what it got.</summary>
+internal sealed class CloudPeer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public string Base { get; }
+    public Func<string, string, (int Status, string Body)> Answer = (_, _) => (200, "{}");
+    public readonly ConcurrentQueue<(string Path, string? Auth, string Body)> Got = new();
+
+    public CloudPeer()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        _listener.Prefixes.Add(Base);
+        _listener.Start();
+        _ = Task.Run(Serve);
+    }
+
+    private async Task Serve()
+    {
+        while (true)
+        {
+            HttpListenerContext c;
+            try { c = await _listener.GetContextAsync(); } catch { return; }
+            var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
+            Got.Enqueue((c.Request.Url!.AbsolutePath, c.Request.Headers["Authorization"], body));
+            var (status, text) = Answer(c.Request.Url.AbsolutePath, body);
+            c.Response.StatusCode = status;
+            c.Response.ContentType = "application/json";
+            await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+
+    /// <summary>Waits up to 5 s for a condition the code under test brings about.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        var end = DateTime.UtcNow.AddSeconds(5);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met within 5 s");
+            await Task.Delay(50);
+        }
+    }
+}
