@@ -12,6 +12,8 @@ internal sealed class CloudPeer : IDisposable
     public string Base { get; }
     public Func<string, string, (int Status, string Body)> Answer = (_, _) => (200, "{}");
     public readonly ConcurrentQueue<(string Path, string? Auth, string Body)> Got = new();
+    /// <summary>The last request's body as sent, for bodies that are not text (the support zip).</summary>
+    public byte[]? LastBytes;
 
     public CloudPeer()
     {
@@ -30,7 +32,10 @@ internal sealed class CloudPeer : IDisposable
         {
             HttpListenerContext c;
             try { c = await _listener.GetContextAsync(); } catch { return; }
-            var body = await new StreamReader(c.Request.InputStream).ReadToEndAsync();
+            var raw = new MemoryStream();
+            await c.Request.InputStream.CopyToAsync(raw);
+            LastBytes = raw.ToArray();
+            var body = Encoding.UTF8.GetString(LastBytes);
             Got.Enqueue((c.Request.Url!.AbsolutePath, c.Request.Headers["Authorization"], body));
             var (status, text) = Answer(c.Request.Url.AbsolutePath, body);
             c.Response.StatusCode = status;

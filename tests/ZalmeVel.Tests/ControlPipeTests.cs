@@ -1,9 +1,5 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -22,6 +18,7 @@ public sealed class ControlPipeTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _cloud = new();
+    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
     private readonly TokenStore _tokens;
     private readonly ControlPipe _pipe;
 
@@ -29,12 +26,22 @@ public sealed class ControlPipeTests : IDisposable
     {
         Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
         File.WriteAllText(AgentPaths.Endpoint, _cloud.Base);
+        _cloud.Answer = (path, body) => path != "/agent/register" ? (200, "{}")
+            : body.Contains("\"GOOD-CODE\"") ? (200, """{"pc_agent_instance_id":42,"lab_id":1,"machine_name":"pc","token":"tok-1","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":60}""")
+            : (422, """{"error":"code expired"}""");
         _tokens = new TokenStore();
         _pipe = new ControlPipe(_tokens, new TalvaVioApiClient(_tokens), NullLogger<ControlPipe>.Instance);
         _pipe.StartAsync(default).Wait();
     }
 
-    public void Dispose() { _pipe.StopAsync(default).Wait(); _cloud.Dispose(); _dir.Dispose(); }
+    public void Dispose()
+    {
+        _pipe.StopAsync(default).Wait();
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
+        _cloud.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _dir.Dispose();
+    }
 
     private static async Task<JsonElement> Ask(object request)
     {
@@ -124,11 +131,11 @@ public sealed class ControlPipeTests : IDisposable
         await worker.StartAsync(default);
 
         Assert.True(Ok(await Ask(new { action = "support_bundle" })));
-        for (var i = 0; i < 80 && diag.SupportBundleInfo is null; i++) await Task.Delay(100);
+        await CloudPeer.Until(() => diag.SupportBundleInfo is not null);
         await worker.StopAsync(default);
 
-        Assert.NotNull(_cloud.Support);
-        using var zip = new ZipArchive(new MemoryStream(_cloud.Support!));
+        Assert.Equal("/agent/support", _cloud.Got.Single().Path);
+        using var zip = new ZipArchive(new MemoryStream(_cloud.LastBytes!));
         Assert.Equal(expected.Order(), zip.Entries.Select(e => e.FullName).Order());
         Assert.Contains("ok = True", diag.SupportBundleInfo!.ToString());
     }
@@ -149,7 +156,7 @@ public sealed class ControlPipeTests : IDisposable
         diag.For(7, "Analyzer");
         using var reporter = new StatusReporter(new ConnectionSnapshot(), services, NullLogger<StatusReporter>.Instance, diag);
         await reporter.StartAsync(default);
-        for (var i = 0; i < 50 && !File.Exists(StatusReporter.Path); i++) await Task.Delay(100);
+        await CloudPeer.Until(() => File.Exists(StatusReporter.Path));
         await reporter.StopAsync(default);
 
         var json = File.ReadAllText(StatusReporter.Path);
@@ -166,42 +173,5 @@ public sealed class ControlPipeTests : IDisposable
         Assert.Contains("ready", root.GetProperty("update").GetProperty("phase").GetString());
         Assert.Equal(JsonValueKind.Array, root.GetProperty("summary").ValueKind);
         Assert.Matches("\"registered\":\\s*true", json);
-    }
-
-    /// <summary>The cloud on 127.0.0.1: answers agent/register (GOOD-CODE only) and keeps the support zip.</summary>
-    private sealed class CloudPeer : IDisposable
-    {
-        private readonly HttpListener _http = new();
-        public string Base { get; }
-        public byte[]? Support { get; private set; }
-
-        public CloudPeer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/v1/";
-            probe.Stop();
-            _http.Prefixes.Add(Base);
-            _http.Start();
-            _ = Task.Run(async () => { while (_http.IsListening) try { Answer(await _http.GetContextAsync()); } catch { } });
-        }
-
-        private void Answer(HttpListenerContext c)
-        {
-            var body = new MemoryStream();
-            c.Request.InputStream.CopyTo(body);
-            var reply = "{}";
-            if (c.Request.Url!.AbsolutePath.EndsWith("agent/register"))
-            {
-                if (Encoding.UTF8.GetString(body.ToArray()).Contains("\"GOOD-CODE\""))
-                    reply = """{"pc_agent_instance_id":42,"lab_id":1,"machine_name":"pc","token":"tok-1","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":60}""";
-                else c.Response.StatusCode = 422;
-            }
-            else if (c.Request.Url.AbsolutePath.EndsWith("agent/support")) Support = body.ToArray();
-            c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
-            c.Response.Close();
-        }
-
-        public void Dispose() => _http.Close();
     }
 }
