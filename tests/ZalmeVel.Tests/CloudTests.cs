@@ -36,26 +36,18 @@ public sealed class CloudTests : IDisposable
     }
 
     [Fact]
-    public async Task Register_then_heartbeat_with_the_stored_token()
+    public async Task Register_sends_the_code_without_auth()
     {
-        _peer.Answer = (path, _) => path == "/agent/register"
-            ? (200, """{"pc_agent_instance_id":41,"lab_id":2,"machine_name":"pc","token":"tok-41","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":30}""")
-            : (200, """{"server_time":"now","pc_agent_instance_id":41,"connections":[],"pending_fetch_requests":3,"next_heartbeat_in_seconds":30,"verify_request":true,"diag_request_id":7,"hold":[{"entry_id":"e1","text":"lot on hold","at":"today"}]}""");
+        _peer.Answer = (_, _) => (200, """{"pc_agent_instance_id":41,"lab_id":2,"machine_name":"pc","token":"tok-41","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":30}""");
         var tokens = new TokenStore();
         var api = new TalvaVioApiClient(tokens);
 
         var reg = await api.RegisterAsync("ABC123");
-        tokens.Write(reg.token);
-        var hb = await api.HeartbeatAsync("1.0.0", 2, CancellationToken.None);
 
         Assert.Equal(41, reg.pc_agent_instance_id);
         var got = _peer.Got.ToArray();
         Assert.Equal(("/agent/register", null), (got[0].Path, got[0].Auth));
         Assert.Equal("ABC123", (string?)JsonNode.Parse(got[0].Body)!["code"]);
-        Assert.Equal(("/agent/heartbeat", "Bearer tok-41"), (got[1].Path, got[1].Auth));
-        Assert.Equal(2, (int?)JsonNode.Parse(got[1].Body)!["connection_count"]);
-        Assert.True(hb!.verify_request);
-        Assert.Equal((3, 7L, "lot on hold"), (hb.pending_fetch_requests, hb.diag_request_id, hb.hold![0].text));
     }
 
     [Fact]

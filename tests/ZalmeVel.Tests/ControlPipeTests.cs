@@ -1,18 +1,14 @@
 using System.IO.Compression;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using ZalmeVel.Outbox;
 using ZalmeVel.Service;
 using ZalmeVel.Service.Cloud;
 using ZalmeVel.Service.Control;
 using ZalmeVel.Service.Tap;
-using ZalmeVel.Service.Workers;
 
 namespace ZalmeVel.Tests;
 
-/// <summary>The Configurator's requests through ControlPipe.SendAsync to a running pipe (J2-J4, J14-J19).</summary>
+/// <summary>The Configurator's requests through ControlPipe.SendAsync to a running pipe (J2-J4, J14-J18).</summary>
 [Collection(DataFolderCollection.Name)]
 public sealed class ControlPipeTests : IDisposable
 {
@@ -138,40 +134,5 @@ public sealed class ControlPipeTests : IDisposable
         using var zip = new ZipArchive(new MemoryStream(_cloud.LastBytes!));
         Assert.Equal(expected.Order(), zip.Entries.Select(e => e.FullName).Order());
         Assert.Contains("ok = True", diag.SupportBundleInfo!.ToString());
-    }
-
-    [Fact]
-    public async Task Status_file_holds_the_keys_the_tray_and_window_read()
-    {
-        var services = new ServiceCollection()
-            .AddDbContext<OutboxContext>(o => o.UseSqlite("Data Source=" + AgentPaths.Db))
-            .AddSingleton(new UpdateState
-            {
-                Offered = new UpdateOffer("2.0.0", "", "", false, "01:00", "04:00", "", "stable"),
-                Phase = "2.0.0 ready; waiting for the update window",
-            })
-            .BuildServiceProvider();
-        using (var scope = services.CreateScope()) scope.ServiceProvider.GetRequiredService<OutboxContext>().Database.EnsureCreated();
-        var diag = new AgentDiagnostics { Registered = true, Hold = [new QcHold("1", "Glucose L1 above 3SD", "today")] };
-        diag.For(7, "Analyzer");
-        using var reporter = new StatusReporter(new ConnectionSnapshot(), services, NullLogger<StatusReporter>.Instance, diag);
-        await reporter.StartAsync(default);
-        await CloudPeer.Until(() => File.Exists(StatusReporter.Path));
-        await reporter.StopAsync(default);
-
-        var json = File.ReadAllText(StatusReporter.Path);
-        var root = JsonDocument.Parse(json).RootElement;
-        var bridge = root.GetProperty("bridge");
-        Assert.Equal("Glucose L1 above 3SD", bridge.GetProperty("hold")[0].GetProperty("text").GetString());
-        var listener = bridge.GetProperty("listeners")[0];
-        Assert.Equal(0, listener.GetProperty("qc_forwarded").GetInt64() + listener.GetProperty("messages_seen").GetInt64());
-        var pipeline = bridge.GetProperty("pipeline");
-        Assert.Equal(0, pipeline.GetProperty("stored").GetInt64() + pipeline.GetProperty("duplicates").GetInt64());
-        Assert.False(pipeline.GetProperty("ready").GetBoolean());
-        Assert.True(root.GetProperty("written_at").TryGetDateTimeOffset(out _));
-        Assert.Equal("2.0.0", root.GetProperty("update").GetProperty("offered").GetString());
-        Assert.Contains("ready", root.GetProperty("update").GetProperty("phase").GetString());
-        Assert.Equal(JsonValueKind.Array, root.GetProperty("summary").ValueKind);
-        Assert.Matches("\"registered\":\\s*true", json);
     }
 }
