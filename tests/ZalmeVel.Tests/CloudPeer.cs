@@ -47,13 +47,13 @@ internal sealed class CloudPeer : IDisposable
 
     public void Dispose() => _listener.Close();
 
-    /// <summary>Waits up to 5 s for a condition the code under test brings about.</summary>
-    public static async Task Until(Func<bool> done)
+    /// <summary>Waits up to 5 s (or the given seconds) for a condition the code under test brings about.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 5)
     {
-        var end = DateTime.UtcNow.AddSeconds(5);
+        var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met within 5 s");
+            if (DateTime.UtcNow > end) throw new TimeoutException($"condition not met within {seconds} s");
             await Task.Delay(50);
         }
     }
