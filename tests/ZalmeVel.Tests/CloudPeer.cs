@@ -5,12 +5,16 @@ using System.Text;
 
 namespace ZalmeVel.Tests;
 
-/// <summary>The cloud's side, played on 127.0.0.1: answers each request with Answer and keeps what it got.</summary>
+/// <summary>
+/// The cloud's side, played on 127.0.0.1: answers each request with Answer and keeps what it got.
+/// While it lives, TALVAVIO_TRUSTED_HOSTS names 127.0.0.1, as a run pointed at its own cloud sets it.
+/// </summary>
 internal sealed class CloudPeer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public string Base { get; }
     public Func<string, string, (int Status, string Body)> Answer = (_, _) => (200, "{}");
+    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
     public readonly ConcurrentQueue<(string Path, string? Auth, string Body)> Got = new();
     /// <summary>The last request's body as sent, for bodies that are not text (the support zip).</summary>
     public byte[]? LastBytes;
@@ -23,6 +27,7 @@ internal sealed class CloudPeer : IDisposable
         probe.Stop();
         _listener.Prefixes.Add(Base);
         _listener.Start();
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
         _ = Task.Run(Serve);
     }
 
@@ -45,7 +50,11 @@ internal sealed class CloudPeer : IDisposable
         }
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose()
+    {
+        _listener.Close();
+        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
+    }
 
     /// <summary>Waits up to 5 s (or the given seconds) for a condition the code under test brings about.</summary>
     public static async Task Until(Func<bool> done, int seconds = 5)

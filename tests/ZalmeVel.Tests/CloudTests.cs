@@ -18,18 +18,15 @@ public sealed class CloudTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _peer = new();
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
 
     public CloudTests()
     {
-        // How a run points the agent at a cloud of its own: the trusted-host setting and the saved address.
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
+        // How a run points the agent at a cloud of its own: the saved address (the peer sets the trusted host).
         File.WriteAllText(AgentPaths.Endpoint, _peer.Base);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _peer.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         _dir.Dispose();

@@ -14,13 +14,11 @@ public sealed class ControlPipeTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _cloud = new();
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
     private readonly TokenStore _tokens;
     private readonly ControlPipe _pipe;
 
     public ControlPipeTests()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
         File.WriteAllText(AgentPaths.Endpoint, _cloud.Base);
         _cloud.Answer = (path, body) => path != "/agent/register" ? (200, "{}")
             : body.Contains("\"GOOD-CODE\"") ? (200, """{"pc_agent_instance_id":42,"lab_id":1,"machine_name":"pc","token":"tok-1","token_abilities":[],"heartbeat_interval_seconds":60,"fetch_poll_interval_seconds":60}""")
@@ -33,7 +31,6 @@ public sealed class ControlPipeTests : IDisposable
     public void Dispose()
     {
         _pipe.StopAsync(default).Wait();
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _cloud.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         _dir.Dispose();

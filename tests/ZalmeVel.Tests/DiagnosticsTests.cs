@@ -15,18 +15,15 @@ public sealed class DiagnosticsTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _peer = new();
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
 
     public DiagnosticsTests()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
         File.WriteAllText(AgentPaths.Endpoint, _peer.Base);
     }
 
     public void Dispose()
     {
         ControlSignals.TakeUndo(); ControlSignals.TakeDiagnostics();
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _peer.Dispose();
         _dir.Dispose();
     }

@@ -20,18 +20,15 @@ public sealed class HeartbeatTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _peer = new();
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     public HeartbeatTests()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
         File.WriteAllText(AgentPaths.Endpoint, _peer.Base);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _peer.Dispose();
         _key.Dispose();
         _dir.Dispose();

@@ -14,15 +14,11 @@ public sealed class UpdateTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _peer = new() { Answer = (_, _) => (200, Installer) };
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
     private const string Installer = "not a real installer";
     private static readonly string Sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Installer))).ToLowerInvariant();
 
-    public UpdateTests() => Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
-
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _peer.Dispose();
         _dir.Dispose();
     }

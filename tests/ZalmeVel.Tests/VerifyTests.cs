@@ -16,13 +16,9 @@ public sealed class VerifyTests : IDisposable
 {
     private readonly TempDataDir _dir = new();
     private readonly CloudPeer _peer = new();
-    private readonly string? _trusted = Environment.GetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS");
-
-    public VerifyTests() => Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", "127.0.0.1");
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("TALVAVIO_TRUSTED_HOSTS", _trusted);
         _peer.Dispose();
         _dir.Dispose();
     }
