@@ -72,7 +72,9 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.Equal(JsonValueKind.Array, rep.GetProperty("instructions").ValueKind);
         Assert.Empty(rep.GetProperty("changes").EnumerateArray());   // undo ran first: the report shows the after-state
 
-        var (_, auth, body) = _peer.Got.Single();
+        // The internet check pings the saved cloud address, not the default one.
+        Assert.Contains(_peer.Got, g => g.Path == "/app/api/agent/ping.php");
+        var (_, auth, body) = _peer.Got.Single(g => g.Path.EndsWith("agent/diagnostics"));
         Assert.Equal("Bearer tok-9", auth);
         var up = JsonDocument.Parse(body).RootElement;
         Assert.Equal(JsonValueKind.Null, up.GetProperty("diagnostics_request_id").ValueKind);

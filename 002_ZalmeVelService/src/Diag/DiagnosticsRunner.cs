@@ -680,13 +680,15 @@ public sealed class DiagnosticsRunner
     async Task<(bool ok, string? detail, TimeSpan? skew)> CheckInternet(CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
+        // The ping goes to the saved cloud address's scheme, host and port, like every other cloud call.
+        var cloud = new Uri(TalvaVioApiClient.BaseAddress);
         try
         {
             using var http = _http.CreateClient();
             http.Timeout = TimeSpan.FromSeconds(15);
             // Any HTTP status counts as reachable, because only an exception means the host could
             // not be reached. The server's Date header is also used to measure the clock skew.
-            using var r = await http.GetAsync("https://talvavio.com/app/api/agent/ping.php", ct);
+            using var r = await http.GetAsync(new Uri(cloud, "/app/api/agent/ping.php"), ct);
             TimeSpan? skew = null;
             // A positive skew means this PC is ahead of the server. The header has a resolution of
             // one second, which is enough for the five-minute check.
@@ -699,7 +701,7 @@ public sealed class DiagnosticsRunner
             string dns;
             // The DNS lookup and the proxy settings are only gathered after a failure, and their
             // own errors are folded into the detail text.
-            try { dns = string.Join(",", (await Dns.GetHostAddressesAsync("talvavio.com", ct)).Select(a => a.ToString())); }
+            try { dns = string.Join(",", (await Dns.GetHostAddressesAsync(cloud.DnsSafeHost, ct)).Select(a => a.ToString())); }
             catch (Exception e2) { dns = "DNS failed: " + e2.Message; }
             var proxy = OperatingSystem.IsWindows() ? SysRun.Run("netsh", "winhttp show proxy").output.Trim().Replace("\r", " ").Replace("\n", " ") : "";
             return (false, $"{ex.GetBaseException().Message}; dns {dns}; {proxy}", null);

@@ -130,9 +130,9 @@ public sealed class AstmSerialTransport : IBidirectionalTransport
                     {
                         // Strip frame# (first byte) and accumulate the payload.
                         working.Append(Encoding.ASCII.GetString(frameBytes, 1, frameBytes.Length - 1));
-                        // Each accepted frame ends with CR, so the emitted message is a
-                        // CR-separated list of records.
-                        working.Append('\r');
+                        // Each accepted ETX frame ends with CR, so the emitted message is a
+                        // CR-separated list of records; after ETB the record goes on in the next frame.
+                        if (b == ETX) working.Append('\r');
                         Write(ACK);
                     }
                     else

@@ -116,11 +116,11 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
                     bool ok = !frameTooLong && bytes.Length > 0 && ValidateCrc(bytes, b == ETX, c1, c2);
                     if (ok)
                     {
-                        // Index 0 is the frame number, so only the text after it is kept; each
+                        // Index 0 is the frame number, so only the text after it is kept; an ETX
                         // frame's text is terminated with CR so that records stay separated once
-                        // the frames are joined.
+                        // the frames are joined, while an ETB frame's record goes on in the next frame.
                         pendingRecord.Append(Encoding.ASCII.GetString(bytes, 1, bytes.Length - 1)); // skip frame-no byte
-                        pendingRecord.Append('\r');
+                        if (b == ETX) pendingRecord.Append('\r');
                         await WriteAsync(stream, ACK, ct);
                     }
                     else

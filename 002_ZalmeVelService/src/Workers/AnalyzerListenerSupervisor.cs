@@ -71,6 +71,8 @@ public sealed class AnalyzerListenerSupervisor : BackgroundService
         foreach (var c in current)
         {
             var sig = SignatureOf(c);
+            // The WSS transport sends the token it was built with, so a new stored token needs a new worker.
+            if (c.tcp_host?.StartsWith("wss://", StringComparison.OrdinalIgnoreCase) == true) sig += "\ntoken:" + _tokens.Read();
             if (_slots.TryGetValue(c.id, out var s))
             {
                 if (s.Signature != sig) await DropAsync(c.id);

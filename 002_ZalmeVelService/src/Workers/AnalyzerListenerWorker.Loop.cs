@@ -40,13 +40,16 @@ public sealed partial class AnalyzerListenerWorker
                     if (!ReferenceEquals(query, sessionOf)) { session.Clear(); sessionOf = query; }
                     session.Append(msg);
                     var text = session.ToString();
-                    if (matcher(text)) query.TrySetResult(text);
-                    d.State = "answering a host query";
+                    // Once the answer is complete the listener is back to ordinary receiving.
+                    if (matcher(text)) { d.State = "receiving"; query.TrySetResult(text); }
+                    else d.State = "answering a host query";
                     continue;
                 }
 
                 var parsed = _driver.Parse(msg, ctx);
-                Interlocked.Add(ref d.QcForwarded, parsed.Count(m => m.MessageKind == MessageKinds.Qc));
+                var qc = parsed.Count(m => m.MessageKind == MessageKinds.Qc);
+                Interlocked.Add(ref d.QcForwarded, qc);
+                Interlocked.Add(ref d.NonQcSkipped, parsed.Count - qc);
                 using (var scope = _sp.CreateScope())
                 {
                     var db = scope.ServiceProvider.GetRequiredService<OutboxContext>();
