@@ -48,13 +48,16 @@ public class PassiveTapTests
     }
 
     /// <summary>One ASTM transmission (ENQ, checksummed frames, EOT) for a glucose result on a sample.</summary>
-    internal static byte[] Astm(string sample)
+    internal static byte[] Astm(string sample) =>
+        AstmFrames(new[] { @"H|\^&|||ANALYZER", "P|1", $"O|1|{sample}||^^^GLU", "R|1|^^^GLU|5.2|mmol/L", "L|1|N" }.Select(r => r + "\r\x03").ToArray());
+
+    /// <summary>One ASTM transmission of the given frame texts, each ending in ETX or ETB.</summary>
+    internal static byte[] AstmFrames(params string[] texts)
     {
-        var recs = new[] { @"H|\^&|||ANALYZER", "P|1", $"O|1|{sample}||^^^GLU", "R|1|^^^GLU|5.2|mmol/L", "L|1|N" };
         var sb = new StringBuilder("\x05");
-        for (int i = 0; i < recs.Length; i++)
+        for (int i = 0; i < texts.Length; i++)
         {
-            var body = $"{(i + 1) % 8}{recs[i]}\r\x03";
+            var body = $"{(i + 1) % 8}{texts[i]}";
             var sum = body.Sum(c => (int)c) & 0xFF;
             sb.Append('\x02').Append(body).Append(sum.ToString("X2")).Append("\r\n");
         }

@@ -72,7 +72,7 @@ public sealed class AnalyzerListenerSupervisor : BackgroundService
         {
             var sig = SignatureOf(c);
             // The WSS transport sends the token it was built with, so a new stored token needs a new worker.
-            if (c.tcp_host?.StartsWith("wss://", StringComparison.OrdinalIgnoreCase) == true) sig += "\ntoken:" + _tokens.Read();
+            if (IsWss(c)) sig += "\ntoken:" + _tokens.Read();
             if (_slots.TryGetValue(c.id, out var s))
             {
                 if (s.Signature != sig) await DropAsync(c.id);
@@ -135,12 +135,14 @@ public sealed class AnalyzerListenerSupervisor : BackgroundService
         return new Slot(sig, worker, () => stopped(worker), () => start(worker));
     }
 
+    private static bool IsWss(AgentConnection c) => c.tcp_host?.StartsWith("wss://", StringComparison.OrdinalIgnoreCase) == true;
+
     /// <summary>The transport the connection names; the WSS sidecar address is read from tcp_host.</summary>
     private ITransport? TransportFor(AgentConnection c)
     {
         if (!string.IsNullOrWhiteSpace(c.serial_port)) return new AstmSerialTransport(c.serial_port, c.baud_rate ?? 9600, _log);
         if (!string.IsNullOrWhiteSpace(c.file_watch_path)) return new FileWatchTransport(c.file_watch_path, c.file_pattern ?? "", _log);
-        if (c.tcp_host?.StartsWith("wss://", StringComparison.OrdinalIgnoreCase) == true)
+        if (IsWss(c))
             return new MllpOverWssTransport(c.tcp_host, _tokens.Read() ?? "", c.id, _log);
         if (c.tcp_port is not > 0) return null;
         if (string.Equals(c.protocol, Core.Protocols.Poct1A, StringComparison.OrdinalIgnoreCase))
