@@ -57,7 +57,8 @@ public sealed partial class AnalyzerListenerWorker
                     {
                         AnalyzerConnectionId = _conn.id,
                         Protocol = _conn.protocol,
-                        RawPayload = msg,
+                        // A session that holds a patient (or unknown) record keeps no raw text, so patient data stays on this PC.
+                        RawPayload = parsed.All(m => MessageKinds.IsForwardable(m.MessageKind)) ? msg : "",
                         NormalizedJson = JsonSerializer.Serialize(parsed),
                         ReceivedAt = DateTimeOffset.UtcNow,
                     });
