@@ -149,6 +149,24 @@ public sealed class CloudTests : IDisposable
         Assert.Equal("R|1|^^^GLU|5.1", (string?)JsonNode.Parse(last.Body)!["raw"]);
     }
 
+    // Items queued before the loop ran do not cut its backoff short once the cloud fails.
+    [Fact]
+    public async Task Forwarder_waits_out_its_backoff_however_many_items_are_queued()
+    {
+        _peer.Answer = (_, _) => (503, "{}");
+        new TokenStore().Write("tok");
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var fwd = new RawForwarder(new TokenStore(), http, new AgentDiagnostics(), NullLogger<RawForwarder>.Instance);
+        for (var i = 0; i < 5; i++)
+            Assert.True(fwd.Enqueue(new RawForwarder.SpoolItem(9, "astm", "R|1", "tap", _peer.Base + "ingest", DateTimeOffset.Now) { uid = "u" + i }));
+
+        await fwd.StartAsync(CancellationToken.None);
+        await CloudPeer.Until(() => !_peer.Got.IsEmpty);
+        await Task.Delay(1500);
+        await fwd.StopAsync(CancellationToken.None);
+        Assert.Single(_peer.Got);
+    }
+
     [Fact]
     public async Task Reconcile_moves_back_into_the_spool_what_the_cloud_says_it_misses()
     {

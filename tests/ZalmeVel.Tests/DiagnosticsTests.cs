@@ -28,6 +28,25 @@ public sealed class DiagnosticsTests : IDisposable
         _dir.Dispose();
     }
 
+    // A journal that cannot be read keeps its earlier undo records when a change is added.
+    [Fact]
+    public void Journal_that_cannot_be_read_is_not_overwritten_by_a_new_change()
+    {
+        var file = Path.Combine(AgentPaths.BaseDir, "changes.json");
+        File.WriteAllText(file, "[{\"At\":\"2026-12-01T10:00:00+00:00\",\"Key\":\"fw-port-5100\"");
+        ChangeJournal.Add("sleep-ac", "Stopped the PC from sleeping", "powercfg", "/change standby-timeout-ac 30");
+        Assert.StartsWith("[{\"At\"", File.ReadAllText(file));
+        Assert.Contains("fw-port-5100", File.ReadAllText(file));
+    }
+
+    // A SQL Server table outside dbo is listed as schema.table; the query names the two apart.
+    [Fact]
+    public void Scout_query_names_the_schema_and_the_table_apart()
+    {
+        var s = DataSourceScout.Suggest("lab.QcResults", [new("RunDate", true, false), new("Result", false, true)], 5)!;
+        Assert.EndsWith(" FROM [lab].[QcResults]", s.Query);
+    }
+
     [Fact]
     public async Task Undo_reverses_each_change_once_then_the_run_writes_and_uploads_the_report()
     {

@@ -40,6 +40,25 @@ public class DriverTests
         finally { CultureInfo.CurrentCulture = culture; }
     }
 
+    // A patient after a QC sample in one payload is not QC; a failed calibration note is an error
+    // event; a date-range answer is matched by the range as the query sent it.
+    [Fact]
+    public void Sysmex_decides_qc_per_patient_reports_a_failed_calibration_and_matches_its_range_query()
+    {
+        var driver = new SysmexXnDriver();
+        var ctx = new AgentConnectionContext(7, "sysmex-xn-1000", null, false);
+        var parsed = driver.Parse(H + "P|1||||XN-CHECK^L1\rO|1|QCL1||^^^WBC\r" + R("^^^WBC", "4.5")
+            + "P|2||||Doe^Jane\rO|1|S1001||^^^WBC\r" + R("^^^WBC", "6.1") + "M|1|CALIBRATION^WBC^XN^FAIL\r" + L, ctx);
+        Assert.Equal(["QC", "UNKNOWN", "CALIBRATION"], parsed.Select(m => m.MessageKind));
+        Assert.Null(parsed[1].QcContext);
+        Assert.Equal(("CAL_FAIL", "ERROR"), (parsed[2].EventContext!.EventType, parsed[2].EventContext!.Severity));
+
+        var range = new FetchRequestPayload(1, "QC", "DATE_RANGE", "20260601,20260602");
+        var query = driver.BuildHostQuery(range)!;
+        Assert.Contains("^20260601..20260602|", query);
+        Assert.True(driver.BuildResponseMatcher(range)("Q|1|^20260601..20260602||ALL"));
+    }
+
     static void Check(IDriver driver, AgentConnectionContext ctx, string code, string testField, string qcHead, string patientHead)
     {
         var qc = Assert.Single(driver.Parse(H + qcHead + R(testField, "4.5") + L, ctx));

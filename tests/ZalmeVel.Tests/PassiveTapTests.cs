@@ -33,6 +33,10 @@ public class PassiveTapTests
         tcp.OnIpPacket(Packet(isn - 1, [], 0x02), now);   // SYN
         tcp.OnIpPacket(Packet(isn + (uint)cut, stream[cut..], 0x18), now);
         tcp.OnIpPacket(Packet(isn, stream[..cut], 0x18), now);
+        // A packet whose total length leaves no room for its TCP header is dropped, not read past its end.
+        var cutShort = Packet(isn + (uint)stream.Length, [], 0x18);
+        cutShort[3] = 30;
+        tcp.OnIpPacket(cutShort, now);
         tcp.OnIpPacket(Packet(isn + (uint)stream.Length, [], 0x11), now);   // FIN
 
         var spooled = Directory.GetFiles(Path.Combine(AgentPaths.BaseDir, "spool"), "*.json").Select(File.ReadAllText).ToArray();

@@ -58,6 +58,16 @@ public sealed class QcGateTests : IDisposable
         Assert.Equal((1L, 0L, 1L, 0L), Counters());
     }
 
+    // A spreadsheet cannot be filtered on this PC, so in qc-only mode it does not leave it.
+    [Fact]
+    public void Spreadsheet_export_is_not_sent_in_qc_only_mode()
+    {
+        var xlsx = Convert.ToBase64String("PK patient name Doe"u8.ToArray());
+        var dec = QcGate.DecideFile(Cfg, xlsx, "base64", _d, "export.xlsx");
+        Assert.False(dec.Send);
+        Assert.Null(dec.Payload);
+    }
+
     // A patient result outside any order cannot be placed, so the whole message is held back.
     [Fact]
     public void Message_that_cannot_be_split_is_quarantined_not_sent()

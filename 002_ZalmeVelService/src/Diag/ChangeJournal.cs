@@ -24,12 +24,18 @@ public static class ChangeJournal
     }
 
     /// <summary>
-    /// The whole read-modify-write holds Gate; All() re-enters it on the same thread, which a C#
-    /// lock allows.
+    /// The whole read-modify-write holds Gate. Unlike All(), a journal that is there but cannot be
+    /// read is left whole, not replaced by one holding only the new entry.
     /// </summary>
     public static void Add(string key, string what, string undoExe = "", string undoArgs = "")
     {
-        lock (Gate) { var l = All(); l.Add(new Entry(DateTimeOffset.Now, key, what, undoExe, undoArgs)); Save(l); }
+        lock (Gate)
+        {
+            List<Entry> l;
+            try { l = File.Exists(PathFile) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(PathFile)) ?? new() : new(); }
+            catch { return; }
+            l.Add(new Entry(DateTimeOffset.Now, key, what, undoExe, undoArgs)); Save(l);
+        }
     }
 
     public static bool Has(string key) { foreach (var e in All()) if (e.Key == key && !e.Undone) return true; return false; }

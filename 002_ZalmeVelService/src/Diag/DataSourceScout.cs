@@ -178,7 +178,8 @@ public static class DataSourceScout
         // Every role is aliased to its role name, so the query always returns the columns as date,
         // time, analyte and so on, in this fixed order, whatever the table calls them.
         string select = string.Join(", ", ordered.Select(k => q(cols[m[k]].Name) + " AS " + q(k)));
-        string query = "SELECT " + select + " FROM " + q(table);
+        // A SQL Server table outside dbo is named "schema.table"; each part is quoted on its own.
+        string query = "SELECT " + select + " FROM " + string.Join(".", table.Split('.', 2).Select(q));
         string confidence = m.ContainsKey("analyte") && rows > 0 && score >= 13
             ? "high"
             : "low";
@@ -385,7 +386,7 @@ public static class DataSourceScout
         string qo, string qc, CancellationToken ct)
     {
         string Q(string x) => qo + x.Replace(qc, qc + qc) + qc;
-        var sql = "SELECT " + Q(dateCol) + (timeCol is null ? "" : ", " + Q(timeCol)) + " FROM " + Q(table);
+        var sql = "SELECT " + Q(dateCol) + (timeCol is null ? "" : ", " + Q(timeCol)) + " FROM " + string.Join(".", table.Split('.', 2).Select(Q));
         int n = 0; string? first = null, last = null;
         bool header = true;
         await foreach (var row in DbPullWorker.RowsAsync(db, sql, 60, 300_000, ct))

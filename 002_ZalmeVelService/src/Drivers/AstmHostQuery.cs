@@ -78,5 +78,5 @@ internal static class AstmHostQuery
     /// <summary>Host-query (Q) record.</summary>
     public static string QueryRecord(string identifier, string testId = "ALL",
         string statusCode = "O", int seq = 1) =>
-        $"Q|{seq}|^{identifier}||{testId}||||||{statusCode}";
+        $"Q|{seq}|^{identifier}||{testId}||||||||{statusCode}";
 }

@@ -21,16 +21,16 @@ public sealed class SysmexXnDriver : IDriver
         return BuildSession(new[]
         {
             "H|\\^&|||ZalmeVel|||||||P|1",
-            "Q|1|^" + idVal + "||ALL||||||O",
+            "Q|1|^" + idVal + "||ALL||||||||O",
             "L|1|N"
         });
     }
 
     public Func<string, bool> BuildResponseMatcher(FetchRequestPayload request)
     {
-        var needle = request.IdentifierValue;
-        // A case-insensitive substring match on the identifier; a DATE_RANGE identifier keeps its
-        // comma here, unlike the query text.
+        // A case-insensitive substring match on the identifier as the query sent it, so a
+        // DATE_RANGE identifier has its comma replaced here too.
+        var needle = request.IdentifierType == "DATE_RANGE" ? request.IdentifierValue.Replace(",", "..") : request.IdentifierValue;
         return session => session.Contains(needle, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -74,12 +74,11 @@ public sealed class SysmexXnDriver : IDriver
 
             switch (t)
             {
-                // A P record sets QC but nothing clears it, so once set, QC stays on for the rest
-                // of the payload.
+                // Each P record starts a new patient, so QC is decided afresh for its results.
                 case "P":
                     // Patient — sysmex embeds QC info into Patient with "XN-CHECK" in the name.
                     var pName = AstmFields.At(f, 5) ?? "";
-                    if (pName.Contains("XN-CHECK", StringComparison.OrdinalIgnoreCase)) isQc = true;
+                    isQc = pName.Contains("XN-CHECK", StringComparison.OrdinalIgnoreCase);
                     break;
 
                 case "O":
@@ -142,15 +141,16 @@ public sealed class SysmexXnDriver : IDriver
 
     private static NormalizedMessage BuildEvent(string rec, string kind, AgentConnectionContext ctx)
     {
-        // Calibration notes always map to CAL_PASS and severity is always INFO; the note's content
-        // past the kind is not read.
+        // A calibration note whose result (component 3 of field 2) is FAIL maps to CAL_FAIL at
+        // ERROR severity; any other calibration note to CAL_PASS at INFO.
+        var result = AstmFields.Component(AstmFields.Split(rec), 2, 3)?.ToUpperInvariant();
         var eventCode = kind switch
         {
-            "CALIBRATION" => "CAL_PASS",
+            "CALIBRATION" => result == "FAIL" ? "CAL_FAIL" : "CAL_PASS",
             "MAINTENANCE" => "MAINT_DONE",
             _ => "ERR_UNKNOWN"
         };
-        var sev = "INFO";
+        var sev = eventCode == "CAL_FAIL" ? "ERROR" : "INFO";
         return new NormalizedMessage(
             $"SYSMEX-EVT-{ctx.ConnectionId}-{Guid.NewGuid():N}",
             DateTimeOffset.UtcNow,

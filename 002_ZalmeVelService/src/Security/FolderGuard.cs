@@ -19,6 +19,9 @@ public static class FolderGuard
         if (!OperatingSystem.IsWindows() || !AgentPaths.MachineMode || AgentPaths.OverrideBaseDir != null) return;
         try
         {
+            // Cleared first, so an entry whose rights could not be reset in a pass below stays
+            // reported.
+            LastProblem = null;
             // The order matters: the base pass skips the two subfolders, so they must be protected
             // in their own passes after it.
             Protect(new DirectoryInfo(AgentPaths.BaseDir),   Users.TraverseOnly);
@@ -27,7 +30,6 @@ public static class FolderGuard
             // Migration runs after locking, so moved files take on the locked rights of the folder
             // they land in.
             Migrate();
-            LastProblem = null;
         }
         catch (Exception ex) { LastProblem = "could not lock the data folder: " + ex.Message; }
     }
@@ -85,7 +87,7 @@ public static class FolderGuard
                     file.SetAccessControl(fs);
                 }
             }
-            catch { }
+            catch (Exception ex) { LastProblem ??= $"could not reset the rights of {entry.FullName}: {ex.Message}"; }
         }
     }
 

@@ -152,7 +152,9 @@ public sealed class DbPullWorker : IAsyncDisposable
             : since;
 
         // Rows are capped at 200,000 by the reader and again at 20,000 below. The lower cap ends
-        // the run early, and the watermark from the rows already read lets the next run continue.
+        // the run early, and the watermark from the rows already read lets the next run continue;
+        // without a date or watermark column there is nothing to continue from, so it does not apply.
+        bool cut = false;
         await foreach (var row in RowsAsync(db, sql, 60, 200_000, ct))
         {
             if (cols is null)
@@ -194,8 +196,9 @@ public sealed class DbPullWorker : IAsyncDisposable
                 chunk.Append(header);
                 inChunk = 0;
             }
-            if (n >= 20_000)
+            if (n >= 20_000 && (flt.Active || wmIx >= 0))
             {
+                cut = true;
                 _diag.Event("warn", $"{_cfg.Name}: 20,000 rows in one run - the rest are read next run", _cfg.ConnectionId);
                 break;
             }
@@ -226,10 +229,11 @@ public sealed class DbPullWorker : IAsyncDisposable
         _watermark = flt?.Active == true
             ? (maxWm is not null && string.CompareOrdinal(maxWm, since) > 0 ? maxWm : since)
             : maxWm ?? pullStart.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-        // The file signature is recorded only after every chunk was queued. An Enqueue failure
-        // returns earlier, so neither the signature nor the watermark advances and the same rows
-        // are read again.
-        _fileSig = sig;
+        // The file signature is recorded only after every chunk was queued, and not after a run
+        // cut at 20,000 rows, so the rest is read next run although the file is unchanged. An
+        // Enqueue failure returns earlier, so neither the signature nor the watermark advances and
+        // the same rows are read again.
+        _fileSig = cut ? null : sig;
         try
         {
             // Writing to a .tmp file and then moving it over the state file means a crash

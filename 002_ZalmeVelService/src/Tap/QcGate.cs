@@ -130,9 +130,9 @@ public static class QcGate
 
   public static Decision DecideFile(TapConfig cfg, string text, string encoding, ListenerDiag d, string name)
   {
-    // Base64 content (xlsx) is sent before any filtering, including in qc-only mode.
-    if (encoding == "base64") return new Decision(true, text, "xlsx");
     if (cfg.ForwardFilter == "capture_all") return new Decision(true, text, "capture_all");
+    // Base64 content (xlsx) cannot be filtered on this PC, so in qc-only mode it is not sent.
+    if (encoding == "base64") return new Decision(false, null, "xlsx cannot be filtered for QC on this PC");
 
     // HL7 batch/log files: split into single messages and keep only the QC OBRs.
     var parts = SplitMessages(text, out var proto);

@@ -227,6 +227,9 @@ public sealed class RawForwarder : BackgroundService
         while (!ct.IsCancellationRequested)
         {
             if (DateTimeOffset.Now - _lastHousekeeping > TimeSpan.FromHours(1)) Housekeeping();
+            // The listing below holds every file queued so far, so their stored wake-ups are
+            // dropped; otherwise each would cut a later backoff short.
+            while (_signal.Wait(0)) { }
             string[] files;
             // File names start with the capture time as yyyyMMddHHmmssfff, so an ordinal sort puts
             // the oldest capture first.
@@ -259,8 +262,8 @@ public sealed class RawForwarder : BackgroundService
             // wait runs 4, 8, 16, 32, 64, then 120 seconds. An idle wait lasts 30 seconds.
             if (!progressed || transient)
             {
-                // Enqueue and Requeue release the semaphore, so a new file ends the wait early,
-                // even during a backoff.
+                // Enqueue and Requeue release the semaphore, so a file queued after the listing
+                // ends the wait early, even during a backoff.
                 try { await _signal.WaitAsync(transient ? backoff : TimeSpan.FromSeconds(30), ct); }
                 catch (OperationCanceledException) { break; }
             }

@@ -54,10 +54,11 @@ public sealed class TcpReassembler
         if (p.Length < 20 || (p[0] >> 4) != 4) return;
         int ihl = (p[0] & 0x0F) * 4;
         int total = (p[2] << 8) | p[3];
-        if (p[9] != 6 || ihl < 20 || p.Length < ihl + 20) return; // not TCP
         // A total length smaller than the buffer trims link padding, for example a 46-byte minimum
-        // frame that carries a 40-byte packet.
+        // frame that carries a 40-byte packet. It is trimmed first, so the header sizes are checked
+        // against what is left.
         if (total > 0 && total < p.Length) p = p[..total];
+        if (p.Length < ihl + 20 || p[9] != 6 || ihl < 20) return; // not TCP
 
         // fragmented packets are not kept: this tap is for a LIS talking
         // to an analyzer directly, which does not fragment

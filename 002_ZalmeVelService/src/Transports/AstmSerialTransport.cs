@@ -91,10 +91,14 @@ public sealed class AstmSerialTransport : IBidirectionalTransport
             }
             catch (Exception ex)
             {
-                _log.LogWarning(ex, "Serial read failed; sleeping 1s before retry");
+                _log.LogWarning(ex, "Serial read failed; reopening the port in 1s");
+                // A closed or unplugged port does not come back by itself, so it is opened afresh;
+                // when that fails the error ends the enumeration and reaches the caller.
+                try { _port.Close(); } catch { }
                 // Passing ct means cancellation during the back-off throws
                 // OperationCanceledException out of the enumeration.
                 await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                await OpenAsync(ct);
                 continue;
             }
 
@@ -118,11 +122,17 @@ public sealed class AstmSerialTransport : IBidirectionalTransport
                 case ETX:
                 case ETB:
                     if (!inFrame) break;
-                    // CRC is 2 ASCII hex bytes after the terminator.
-                    var c1 = (byte)_port.ReadByte();
-                    var c2 = (byte)_port.ReadByte();
-                    _ = _port.ReadByte(); // CR — ignored, we trust the framing
-                    _ = _port.ReadByte(); // LF
+                    // CRC is 2 ASCII hex bytes after the terminator. When they or the CR LF do not
+                    // arrive, only this frame is dropped; the analyzer sends it again.
+                    byte c1, c2;
+                    try
+                    {
+                        c1 = (byte)_port.ReadByte();
+                        c2 = (byte)_port.ReadByte();
+                        _ = _port.ReadByte(); // CR — ignored, we trust the framing
+                        _ = _port.ReadByte(); // LF
+                    }
+                    catch (Exception ex) { _log.LogWarning(ex, "ASTM frame end not read; frame dropped"); inFrame = false; break; }
 
                     var frameBytes = buf.ToArray();
                     var ok = ValidateCrc(frameBytes, b == ETX, c1, c2);
@@ -130,9 +140,10 @@ public sealed class AstmSerialTransport : IBidirectionalTransport
                     {
                         // Strip frame# (first byte) and accumulate the payload.
                         working.Append(Encoding.ASCII.GetString(frameBytes, 1, frameBytes.Length - 1));
-                        // Each accepted ETX frame ends with CR, so the emitted message is a
-                        // CR-separated list of records; after ETB the record goes on in the next frame.
-                        if (b == ETX) working.Append('\r');
+                        // Each accepted ETX frame ends with CR (added when the frame text lacks it), so
+                        // the emitted message is a CR-separated list of records; after ETB the record
+                        // goes on in the next frame.
+                        if (b == ETX && frameBytes[^1] != (byte)'\r') working.Append('\r');
                         Write(ACK);
                     }
                     else

@@ -105,10 +105,16 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
                     // are consumed for it.
                     if (!inFrame) break;
                     // The two checksum characters are read even if the connection closes, in which
-                    // case a missing byte becomes 0 and the comparison then fails.
-                    var c1 = (byte)(await ReadOneAsync(stream, ct)).GetValueOrDefault();
-                    var c2 = (byte)(await ReadOneAsync(stream, ct)).GetValueOrDefault();
-                    _ = await ReadOneAsync(stream, ct); _ = await ReadOneAsync(stream, ct); // discard CR LF
+                    // case a missing byte becomes 0 and the comparison then fails. A connection that
+                    // fails here ends like one that fails at any other read.
+                    byte c1, c2;
+                    try
+                    {
+                        c1 = (byte)(await ReadOneAsync(stream, ct)).GetValueOrDefault();
+                        c2 = (byte)(await ReadOneAsync(stream, ct)).GetValueOrDefault();
+                        _ = await ReadOneAsync(stream, ct); _ = await ReadOneAsync(stream, ct); // discard CR LF
+                    }
+                    catch (Exception ex) { _log.LogInformation(ex, "ASTM TCP read ended"); yield break; }
                     var bytes = frame.ToArray();
                     // The frame buffer still holds the frame-number byte, so the sum includes it
                     // as the checksum rule requires; an empty frame (STX directly followed by ETX)
@@ -117,10 +123,11 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
                     if (ok)
                     {
                         // Index 0 is the frame number, so only the text after it is kept; an ETX
-                        // frame's text is terminated with CR so that records stay separated once
-                        // the frames are joined, while an ETB frame's record goes on in the next frame.
+                        // frame's text is terminated with CR (when it does not end with one already)
+                        // so that records stay separated once the frames are joined, while an ETB
+                        // frame's record goes on in the next frame.
                         pendingRecord.Append(Encoding.ASCII.GetString(bytes, 1, bytes.Length - 1)); // skip frame-no byte
-                        if (b == ETX) pendingRecord.Append('\r');
+                        if (b == ETX && bytes[^1] != (byte)'\r') pendingRecord.Append('\r');
                         await WriteAsync(stream, ACK, ct);
                     }
                     else

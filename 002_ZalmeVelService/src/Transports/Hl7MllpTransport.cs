@@ -108,11 +108,16 @@ public sealed class Hl7MllpTransport : IBidirectionalTransport
     {
         var stream = _activeStream ?? throw new InvalidOperationException("No active analyzer connection on this MLLP transport");
         var content = System.Text.Encoding.UTF8.GetBytes(framedMessage);
-        var wire = new byte[content.Length + 3];
-        wire[0] = SOB;
-        Buffer.BlockCopy(content, 0, wire, 1, content.Length);
-        wire[^2] = EOB;
-        wire[^1] = CR;
+        var wire = content;
+        // The caller hands over a framed message; only one that does not start with SOB is framed here.
+        if (content.Length == 0 || content[0] != SOB)
+        {
+            wire = new byte[content.Length + 3];
+            wire[0] = SOB;
+            Buffer.BlockCopy(content, 0, wire, 1, content.Length);
+            wire[^2] = EOB;
+            wire[^1] = CR;
+        }
         await _writeLock.WaitAsync(ct);
         try
         {

@@ -169,11 +169,11 @@ public sealed class MllpOverWssTransport : ITransport, IAsyncDisposable
             // 0D gives eob=3 and returns "AB".
             var eob = Array.IndexOf(bytes, EOB);
             if (eob > 0)
-                return Encoding.ASCII.GetString(bytes, 1, eob - 1);
+                return Encoding.UTF8.GetString(bytes, 1, eob - 1);
         }
-        // Binary frames are decoded as ASCII and text frames as UTF-8, so a text frame keeps any
-        // SOB/EOB bytes it carries.
-        return r.MessageType == WebSocketMessageType.Binary ? Encoding.ASCII.GetString(bytes) : Encoding.UTF8.GetString(bytes);
+        // Binary and text frames are decoded as UTF-8, so accented names survive; a text frame
+        // keeps any SOB/EOB bytes it carries.
+        return Encoding.UTF8.GetString(bytes);
     }
 
     public async IAsyncEnumerable<string> ReadMessagesAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
