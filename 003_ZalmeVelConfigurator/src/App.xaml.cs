@@ -130,7 +130,13 @@ public partial class App : Application
             _host = AgentHostFactory.Create(windowsService: false);
             await _host.StartAsync();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A host that failed to start is dropped, and the tray says why no bridge runs.
+            try { _host?.Dispose(); } catch { }
+            _host = null;
+            _tray?.ShowBalloonTip(15000, "ZalmeVel", "The agent could not start on this PC: " + ex.Message, Forms.ToolTipIcon.Warning);
+        }
     }
 
     /// <summary>Restart the fallback host after settings/mappings change (no-op under the service).</summary>
@@ -139,6 +145,7 @@ public partial class App : Application
         if (ServiceInstalled) return;
         if (_host is not null) { await _host.StopAsync(); _host.Dispose(); _host = null; }
         await StartHostAsync();
+        if (_host is null) throw new InvalidOperationException("The agent could not start on this PC.");
     }
 
     private void CheckHold()

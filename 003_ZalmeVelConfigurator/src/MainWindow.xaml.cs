@@ -142,15 +142,16 @@ public partial class MainWindow : Window
             var agentId = r!.RootElement.TryGetProperty("agent_id", out var a) && a.TryGetInt64(out var id) ? id : 0;
             CodeBox.Clear();
             SetRegistrationState($"Registered as agent #{agentId}. Starting the agent...", Tone.Neutral, pulse: false);
-            // A failed restart is ignored here on purpose, so the success banner and the
-            // connection check still run after a registration the cloud has already accepted.
-            try { await ((App)Application.Current).RestartHostAsync(); } catch { }
-            SetRegistrationState($"Registration complete. This computer is registered as agent #{agentId} and the agent is running.", Tone.Success, pulse: true);
+            // A failed restart does not stop the success banner and the connection check after a
+            // registration the cloud has already accepted; the banner and dialog then say so.
+            var agent = "the agent is running";
+            try { await ((App)Application.Current).RestartHostAsync(); } catch { agent = "the agent could not be started (use Restart Agent)"; }
+            SetRegistrationState($"Registration complete. This computer is registered as agent #{agentId} and {agent}.", Tone.Success, pulse: true);
             // The connection check starts automatically right after registration, so its result
             // appears without a second click.
             StartCheck();
             MessageBox.Show($"Registration complete.\n\nThis computer is now registered as agent #{agentId}, " +
-                            "and the agent is running.\n\nYou do not need to enter the registration code again.",
+                            $"and {agent}.\n\nYou do not need to enter the registration code again.",
                             "ZalmeVel", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -275,9 +276,9 @@ public partial class MainWindow : Window
                                     ? "Analyzer is talking to this PC, but no QC result has been recognised yet."
                                     : "No analyzer data has reached this PC yet.";
                     advisory = "STATUS: " + plain + "\n\n" + string.Join("\n", lines) + "\n\n" + new string('-', 60) + "\nDetails (for support):\n";
-                    // The tone depends on acknowledgements and traffic only. Locally recognised
-                    // but unconfirmed QC messages still show as neutral.
-                    var tone = acked > 0 ? Tone.Success : seen > 0 ? Tone.Neutral : Tone.Error;
+                    // The tone depends on a tested pipeline, acknowledgements and traffic only.
+                    // Locally recognised but unconfirmed QC messages still show as neutral.
+                    var tone = delivering || acked > 0 ? Tone.Success : seen > 0 ? Tone.Neutral : Tone.Error;
                     // The banner is replaced with the delivery status only when the snapshot says
                     // the computer is registered, so the "Not registered yet" prompt stays visible
                     // until then.

@@ -455,7 +455,7 @@ public static class DataSourceScout
     {
         if (!OperatingSystem.IsWindows())
         {
-            try { return System.Diagnostics.Process.GetProcessById(pid).MainModule?.FileName; }
+            try { using var p = System.Diagnostics.Process.GetProcessById(pid); return p.MainModule?.FileName; }
             catch { return null; }
         }
         const uint QUERY_LIMITED = 0x1000;

@@ -55,6 +55,7 @@ public sealed class DiagnosticsWorker : BackgroundService
         // are dropped.
         Dictionary<string, object?>? unsent = null;         // report that failed to upload — we'll try again
         long? unsentReq = null;
+        var firstRunDone = false;                       // also kept here, for a marker that cannot be written
 
         while (!ct.IsCancellationRequested)
         {
@@ -75,7 +76,7 @@ public sealed class DiagnosticsWorker : BackgroundService
                 var reqId = _req.Take();
                 if (reqId is not null) trigger = "remote";
                 else if (ControlSignals.TakeDiagnostics()) trigger = "lab_pc";
-                else if (!File.Exists(FirstDone) && !string.IsNullOrEmpty(_tokens.Read())
+                else if (!firstRunDone && !File.Exists(FirstDone) && !string.IsNullOrEmpty(_tokens.Read())
                          && DateTimeOffset.Now - started > TimeSpan.FromSeconds(60)) trigger = "first_run";
                 else if (DateTimeOffset.Now - lastRun > TimeSpan.FromHours(6)
                          && DateTimeOffset.Now - started > TimeSpan.FromMinutes(3)) trigger = "periodic";
@@ -123,8 +124,8 @@ public sealed class DiagnosticsWorker : BackgroundService
                 // A run of any kind resets the 6 h periodic clock.
                 lastRun = DateTimeOffset.Now;
                 // The marker is written only after the run, so a crash mid-run repeats first_run
-                // on the next start; a write failure just repeats it.
-                if (trigger == "first_run") { try { File.WriteAllText(FirstDone, DateTimeOffset.Now.ToString("o")); } catch { } }
+                // on the next start; a write failure repeats it only on the next start.
+                if (trigger == "first_run") { firstRunDone = true; try { File.WriteAllText(FirstDone, DateTimeOffset.Now.ToString("o")); } catch { } }
 
                 // Written before the upload so the local copy exists even when the upload fails or
                 // throws.

@@ -49,7 +49,7 @@ public sealed class MindrayBcDriver : IDriver
         foreach (var rec in records)
         {
             // Sample, QC and lot state carries over from earlier records, so each R record takes
-            // its context from the last O and Z seen before it.
+            // its context from the last O and the Z that followed that O.
             var f = AstmFields.Split(rec);
             var t = AstmFields.At(f, 0);
 
@@ -57,6 +57,8 @@ public sealed class MindrayBcDriver : IDriver
             {
                 case "O":
                     currentSampleId = AstmFields.At(f, 2);
+                    // A new sample starts without lot and level; only its own Z record sets them.
+                    qcLot = null; qcLevel = null;
                     var specType = AstmFields.At(f, 11) ?? "";
                     // Specimen type "Q" marks QC; otherwise the connection's sample-ID pattern may
                     // still mark it.
@@ -71,8 +73,7 @@ public sealed class MindrayBcDriver : IDriver
                     break;
 
                 case "Z":
-                    // The Z record's lot and level are not reset by a later O record, so they
-                    // apply to every following sample in the payload.
+                    // The Z record's lot and level apply to the sample of the O record before it.
                     qcLot = AstmFields.At(f, 2);
                     if (int.TryParse(AstmFields.At(f, 3), out var lvl)) qcLevel = lvl;
                     // A lot alone is enough to mark QC, even when the O record said otherwise.

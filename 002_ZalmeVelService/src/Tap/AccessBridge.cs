@@ -25,10 +25,15 @@ public static class AccessBridge
         var tag = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(src.ToLowerInvariant()))).Substring(0, 16) + "-" + Guid.NewGuid().ToString("N")[..6];
         var dst = Path.Combine(WorkDir, tag + Path.GetExtension(src));
         // FileShare.ReadWrite and Delete let the copy proceed while Access or another program has
-        // the original open for writing.
-        using (var fsSrc = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-        using (var fsDst = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None))
-            fsSrc.CopyTo(fsDst);
+        // the original open for writing. A copy that fails midway is removed here, since the
+        // caller never learns its name.
+        try
+        {
+            using (var fsSrc = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var fsDst = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None))
+                fsSrc.CopyTo(fsDst);
+        }
+        catch { TryDelete(dst); throw; }
         return dst;
     }
 

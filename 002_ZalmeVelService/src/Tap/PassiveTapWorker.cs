@@ -237,13 +237,14 @@ public sealed class PassiveTapWorker : IAsyncDisposable
                 foreach (var ip in bindTo)
                 {
                     var s = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+                    // Listed at once, so the finally below disposes it even when Bind or an option fails.
+                    _sockets.Add(s);
                     s.Bind(new IPEndPoint(ip, 0));
                     // The socket options must come after Bind: SIO_RCVALL only works on a raw
                     // socket already bound to one interface address.
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
                     // The 4-byte input value 1 switches on receive-all mode for that interface.
                     s.IOControl(IOControlCode.ReceiveAll, BitConverter.GetBytes(1), new byte[4]);
-                    _sockets.Add(s);
                 }
                 _d.State = "waiting for the analyzer to send to the LIS";
                 _diag.Event("info", $"{_cfg.Name}: zero-touch reading on {string.Join(", ", bindTo)}", _cfg.ConnectionId);

@@ -93,8 +93,13 @@ public sealed class PassthroughWorker : IAsyncDisposable
                 var inbound = await _listener.AcceptTcpClientAsync(ct);
                 // Each accepted client runs on its own task and is not awaited, so several
                 // analyzers or LIS connections can be served at once and a failing session does
-                // not stop the accept loop.
-                _ = Task.Run(() => SessionFromListener(inbound, ct), ct);
+                // not stop the accept loop; its error is still noted. The task always starts, so
+                // the session disposes the client even after a stop.
+                _ = Task.Run(async () =>
+                {
+                    try { await SessionFromListener(inbound, ct); }
+                    catch (Exception ex) when (!ct.IsCancellationRequested) { _d.Error(ex.Message); _log.LogWarning(ex, "Tap {Name} session failed", _cfg.Name); }
+                });
             }
         }
         finally { try { _listener.Stop(); } catch { } }
@@ -268,6 +273,7 @@ public sealed class PassthroughWorker : IAsyncDisposable
             _diag.Event("error", msg, _cfg.ConnectionId);
             return null;
         }
+        catch { c.Dispose(); throw; }
     }
 
     /// <summary>Pipe both directions for the life of this session, deframing as we go.</summary>

@@ -176,9 +176,9 @@ public static class QcFilter
         // One control group makes the whole transmission QC.
         bool qc = senderQ || anyQc;
         string outline = $"HL7 {M(3)}/{M(4)} {msgType} MSH-11={procId} MSH-16={calib} groups={groups} OBX={obx} segs={string.Join(",", segs)}";
-        // Non-QC sample ids are reported only for a result that is not QC; a mixed transmission
-        // that is QC returns none.
-        return new(resultMsg, resultMsg && qc, outline, resultMsg && !qc ? nonQc.ToArray() : null);
+        // Non-QC sample ids are reported for every result, so a mixed transmission that is QC
+        // still names its patient groups.
+        return new(resultMsg, resultMsg && qc, outline, resultMsg ? nonQc.ToArray() : null);
     }
 
     // ASTM: H, P, O, R, C, M ... L. QC: H-12=Q, or per O record: sample id starts QC/CTRL, O-12/O-13 = Q,
@@ -235,7 +235,7 @@ public static class QcFilter
         if (orders == 0 && Rule(ruleType, rv, "", "", "", pid)) anyQc = true;
         bool isResult = results > 0;
         string outline = $"ASTM {sys} recs={string.Join(",", recs)} O={orders} R={results} O-12={o12} O-16={Trunc(o16, 20)} userfield={(userField ? "yes" : "no")}";
-        return new(isResult, isResult && anyQc, outline, isResult && !anyQc ? nonQc.ToArray() : null);
+        return new(isResult, isResult && anyQc, outline, isResult ? nonQc.ToArray() : null);
     }
 
     /// <summary>Rebuild an outgoing transmission keeping only control order(s), so patient records never leave the instrument.<para/>

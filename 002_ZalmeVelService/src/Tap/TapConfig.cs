@@ -139,7 +139,7 @@ public sealed record TapConfig(long ConnectionId, string Name, string Protocol,
     private static JsonElement? Obj(object? o) => o switch
     {
         JsonElement e when e.ValueKind == JsonValueKind.Object => e,
-        string s when s.TrimStart().StartsWith('{') => JsonDocument.Parse(s).RootElement,
+        string s when s.TrimStart().StartsWith('{') => JsonElement.Parse(s),
         _ => null,
     };
 }

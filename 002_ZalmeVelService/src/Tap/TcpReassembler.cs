@@ -92,7 +92,7 @@ public sealed class TcpReassembler
 
         // A capture started after the handshake syncs on the first
         // segment it sees.
-        if (syn) { f.Next = seq + 1; f.Synced = true; f.Pending.Clear(); f.PendingBytes = 0; return; }
+        if (syn) { f.Next = seq + 1; f.Synced = true; f.Pending.Clear(); f.PendingBytes = 0; f.GapSince = default; return; }
         if (!f.Synced) { f.Next = seq; f.Synced = true; }
 
         if (payload.Length > 0) Accept(key, f, seq, payload.ToArray(), now);

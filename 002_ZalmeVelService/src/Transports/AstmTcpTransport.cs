@@ -165,7 +165,9 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
         return n == 0 ? null : one[0];
     }
 
-    private static Task WriteAsync(NetworkStream s, byte b, CancellationToken ct) => s.WriteAsync(new[] { b }, ct).AsTask();
+    // The read loop's ACK and NAK bytes take the same lock as whole messages, so neither splits the other.
+    private async Task WriteAsync(NetworkStream s, byte b, CancellationToken ct)
+    { await _writeLock.WaitAsync(ct); try { await s.WriteAsync(new[] { b }, ct); } finally { _writeLock.Release(); } }
 
     private static bool ValidateCrc(byte[] frameBytes, bool endedWithEtx, byte c1, byte c2)
     {
@@ -185,8 +187,8 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
         // Fails when no analyzer is connected; messages are not queued for a later connection.
         var stream = _activeStream ?? throw new InvalidOperationException("No active analyzer connection on this TCP transport");
         var bytes = Encoding.ASCII.GetBytes(framedMessage);
-        // The lock keeps whole messages from interleaving when callers write at the same time, but
-        // the ACK and NAK bytes written by the read loop do not take it.
+        // The lock keeps whole messages from interleaving when callers write at the same time, and
+        // the ACK and NAK bytes written by the read loop take it too.
         await _writeLock.WaitAsync(ct);
         try
         {

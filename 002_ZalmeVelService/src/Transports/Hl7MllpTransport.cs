@@ -100,7 +100,8 @@ public sealed class Hl7MllpTransport : IBidirectionalTransport
         framed.AddRange(System.Text.Encoding.UTF8.GetBytes(ack));
         framed.Add(EOB);
         framed.Add(CR);
-        try { await stream.WriteAsync(framed.ToArray().AsMemory(), ct); }
+        // The ACK takes the write lock, so it never interleaves with a WriteAsync from another thread.
+        try { await _writeLock.WaitAsync(ct); try { await stream.WriteAsync(framed.ToArray().AsMemory(), ct); } finally { _writeLock.Release(); } }
         catch (Exception ex) { _log.LogWarning(ex, "Failed to write MLLP ACK"); }
     }
 

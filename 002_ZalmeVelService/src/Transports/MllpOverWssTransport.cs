@@ -197,7 +197,8 @@ public sealed class MllpOverWssTransport : ITransport, IAsyncDisposable
         await _writeLock.WaitAsync(ct);
         try
         {
-            await _ws.SendAsync(Encoding.ASCII.GetBytes(inner), WebSocketMessageType.Binary, true, ct);
+            // The receive loop may have dropped the link while this call waited for the lock.
+            await (_ws ?? throw new InvalidOperationException("WSS not connected")).SendAsync(Encoding.ASCII.GetBytes(inner), WebSocketMessageType.Binary, true, ct);
         }
         finally { _writeLock.Release(); }
     }

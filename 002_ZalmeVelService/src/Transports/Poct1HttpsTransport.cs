@@ -42,7 +42,7 @@ public sealed class Poct1HttpsTransport : ITransport, IAsyncDisposable
             var cfg = dc switch
             {
                 System.Text.Json.JsonElement e => e,
-                string s when s.Length > 0 => System.Text.Json.JsonDocument.Parse(s).RootElement,
+                string s when s.Length > 0 => System.Text.Json.JsonElement.Parse(s),
                 null => default,
                 _ => System.Text.Json.JsonSerializer.SerializeToElement(dc)
             };
@@ -76,9 +76,9 @@ public sealed class Poct1HttpsTransport : ITransport, IAsyncDisposable
         _listener.Start();
         _log.LogInformation("POCT1-A2 listener: {Desc}", Description);
         // crash recovery: messages persisted before a crash but not yet consumed
-        // are queued again, oldest first.
-        foreach (var f in Directory.GetFiles(_inbox, "*.xml").OrderBy(x => x))
-            _files.Writer.TryWrite(f);
+        // are queued again, oldest first; past the queue's 500 they wait for space.
+        var saved = Directory.GetFiles(_inbox, "*.xml").OrderBy(x => x).ToList();
+        _ = Task.Run(async () => { foreach (var f in saved) await _files.Writer.WriteAsync(f, ct); });
         _ = Task.Run(() => AcceptLoop(ct));
         return Task.CompletedTask;
     }
@@ -105,7 +105,7 @@ public sealed class Poct1HttpsTransport : ITransport, IAsyncDisposable
                 Reply(ctx, HttpStatusCode.ServiceUnavailable);
                 continue;
             }
-            _ = Task.Run(async () => { try { await Handle(ctx, ct); } finally { _busy.Release(); } }, ct);
+            _ = Task.Run(async () => { try { await Handle(ctx, ct); } finally { _busy.Release(); } });
         }
     }
 

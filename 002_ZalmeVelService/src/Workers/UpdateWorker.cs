@@ -157,7 +157,8 @@ namespace ZalmeVel.Service.Workers {
                     _state.MarkReady(version, file);
                     _diag.Event("info", $"Update {version} downloaded and verified; will install {(u.now ? "now" : $"in the quiet window ({u.window_start ?? "01:00"}–{u.window_end ?? "04:00"}) when no analyzer data is flowing.")}");
                 }
-                catch (Exception ex) {
+                // A stop of the service is no failure; its cancellation ends the loop in ExecuteAsync.
+                catch (Exception ex) when (!ct.IsCancellationRequested) {
                     _state.MarkFailed(version, ex.Message);
                     _diag.Event("warn", $"Update {version}: download failed — {ex.Message}");
                     return;

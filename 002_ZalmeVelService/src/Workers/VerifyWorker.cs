@@ -78,6 +78,7 @@ public sealed class VerifyWorker : BackgroundService
     {
         var st = Load();                        // hydrate persisted verification (display only)
         _diag.VerifiedAt = st.verified_at; _diag.FirstQcStoredAt = st.first_qc_stored_at;
+        var resetAt = DateTimeOffset.MinValue;  // deliveries before the last hard reset do not count
 
         while (!ct.IsCancellationRequested)
         {
@@ -88,7 +89,7 @@ public sealed class VerifyWorker : BackgroundService
                 // Reloaded each pass so a Reset that deleted the file is seen as unverified.
                 st = Load();
                 // --- hard reset requested ---
-                if (_resetAt > DateTimeOffset.MinValue) { _resetAt = DateTimeOffset.MinValue; _diag.VerifiedAt = null; _diag.FirstQcStoredAt = null; _diag.PendingVerifyUid = null; }
+                if (_resetAt > DateTimeOffset.MinValue) { resetAt = _resetAt; _resetAt = DateTimeOffset.MinValue; _diag.VerifiedAt = null; _diag.FirstQcStoredAt = null; _diag.PendingVerifyUid = null; }
 
                 // --- timeout a stuck test (no confirm within 10 min — or the server explicitly refused it) ---
                 // A clean REJECTION (verify_rejected_uid matches) fails fast — no need to sit out the full timeout.
@@ -108,8 +109,10 @@ public sealed class VerifyWorker : BackgroundService
                 }
 
                 // --- first QC stored ---
-                if (st.first_qc_stored_at is null && Interlocked.Read(ref _diag.Stored) + Interlocked.Read(ref _diag.Duplicates) > 0
-                    && _diag.LastStoredAt is not null)
+                // The in-memory value also counts, so a state file that cannot be written does
+                // not move the time to each later delivery.
+                if (st.first_qc_stored_at is null && _diag.FirstQcStoredAt is null && Interlocked.Read(ref _diag.Stored) + Interlocked.Read(ref _diag.Duplicates) > 0
+                    && _diag.LastStoredAt > resetAt)
                 {
                     // LastStoredAt is the latest delivery, not necessarily the first, so the time
                     // is only as precise as the 15-second poll.
@@ -131,7 +134,8 @@ public sealed class VerifyWorker : BackgroundService
                 bool manual = Interlocked.Exchange(ref _requested, 0) == 1 || ControlSignals.TakeVerify();
                 // Auto runs only while never verified, registered, with at least one good
                 // heartbeat and no test in flight, and at most once per hour after a failure.
-                bool auto = st.verified_at is null && _diag.Registered
+                // A pass kept only in memory (state file not writable) also counts as verified.
+                bool auto = st.verified_at is null && _diag.VerifiedAt is null && _diag.Registered
                     && _diag.LastHeartbeatOkAt is not null                      // activation in
                     && _diag.PendingVerifyUid is null
                     && (_diag.VerifyFailedAt is null                            // never tried, OR…
