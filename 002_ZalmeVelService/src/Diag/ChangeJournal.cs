@@ -19,9 +19,13 @@ public static class ChangeJournal
     {
         // A missing, unreadable or malformed file reads as an empty journal.
         lock (Gate)
-            try { return File.Exists(PathFile) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(PathFile)) ?? new() : new(); }
+            try { return Read(); }
             catch { return new List<Entry>(); }
     }
+
+    /// <summary>The journal as stored; a missing file is empty, an unreadable one throws.</summary>
+    private static List<Entry> Read() =>
+        File.Exists(PathFile) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(PathFile)) ?? new() : new();
 
     /// <summary>
     /// The whole read-modify-write holds Gate. Unlike All(), a journal that is there but cannot be
@@ -32,7 +36,7 @@ public static class ChangeJournal
         lock (Gate)
         {
             List<Entry> l;
-            try { l = File.Exists(PathFile) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(PathFile)) ?? new() : new(); }
+            try { l = Read(); }
             catch { return; }
             l.Add(new Entry(DateTimeOffset.Now, key, what, undoExe, undoArgs)); Save(l);
         }
