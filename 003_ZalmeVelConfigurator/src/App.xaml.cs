@@ -22,10 +22,9 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var created = false;
         // The mutex is requested as initially owned; created is true only when this process made
         // it, so a second launch sees false and does not own it.
-        _instanceMutex = new Mutex(true, InstanceMutexName, out created);
+        _instanceMutex = new Mutex(true, InstanceMutexName, out var created);
 
         // An elevated relaunch waits for the previous instance to release the mutex.
         if (!created && e.Args.Contains("--elevated"))

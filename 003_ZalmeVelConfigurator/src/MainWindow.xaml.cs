@@ -5,10 +5,10 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Net.Http;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Controls;
+using ZalmeVel.Service.Cloud;
 using ZalmeVel.Service.Control;
 using ZalmeVel.Service.Workers;
 using ZalmeVel.Service.Diag;
@@ -17,7 +17,6 @@ namespace ZalmeVel.Configurator;
 
 public partial class MainWindow : Window
 {
-    private readonly HttpClient _http = new();
     private readonly DispatcherTimer _statusTimer;
     private readonly DispatcherTimer _checkTimer;
     private string _shownAt = "";
@@ -28,7 +27,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         VersionText.Text = "Configurator v" + ThisAssemblyVersion();
-        ApiBaseBox.Text = "https://talvavio.com/api/v1/";
+        ApiBaseBox.Text = TalvaVioApiClient.DefaultBase;
         ShowStoredRegistrationState();
         _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         _statusTimer.Tick += (_, _) => RefreshStatus();
@@ -221,25 +220,25 @@ public partial class MainWindow : Window
             {
                 using var d = JsonDocument.Parse(json);
                 var root = d.RootElement;
-                string? ver = null, advVer = null, advLev = null;
+                string? ver = null, offered = null, phase = null;
                 if (root.TryGetProperty("agent_version", out var av)) ver = av.GetString();
                 if (root.TryGetProperty("update", out var updEl) && updEl.ValueKind == JsonValueKind.Object)
                 {
-                    if (updEl.TryGetProperty("offered", out var os) && os.ValueKind == JsonValueKind.String) advVer = os.GetString();
-                    if (updEl.TryGetProperty("phase", out var pe) && pe.ValueKind == JsonValueKind.String) advLev = pe.GetString();
+                    if (updEl.TryGetProperty("offered", out var os) && os.ValueKind == JsonValueKind.String) offered = os.GetString();
+                    if (updEl.TryGetProperty("phase", out var pe) && pe.ValueKind == JsonValueKind.String) phase = pe.GetString();
                 }
                 // The Update button appears only when an offered version exists and the phase text
                 // contains "ready", compared without regard to case. Any other phase only updates
                 // the version label.
-                bool ready = advVer != null && advLev != null && advLev.Contains("ready", StringComparison.OrdinalIgnoreCase);
+                bool ready = offered != null && phase != null && phase.Contains("ready", StringComparison.OrdinalIgnoreCase);
 
                 UpdateNowButton.Visibility = ready ? Visibility.Visible : Visibility.Collapsed;
                 // The label is left alone while the button is disabled, so the "Updating…" text
                 // set after a confirmed update_now is not overwritten by the five-second refresh.
                 if (ready && UpdateNowButton.IsEnabled)
-                    UpdateNowButton.Content = (_hindi ? "अभी अपडेट करें " : "Update now to ") + advVer;
-                if (advVer is not null)
-                    VersionText.Text = $"Agent {ver} — update {advVer} {(ready ? "ready" : (advLev ?? "available"))}";
+                    UpdateNowButton.Content = (_hindi ? "अभी अपडेट करें " : "Update now to ") + offered;
+                if (offered is not null)
+                    VersionText.Text = $"Agent {ver} — update {offered} {(ready ? "ready" : (phase ?? "available"))}";
             }
             catch { /* ignore */ }
 
