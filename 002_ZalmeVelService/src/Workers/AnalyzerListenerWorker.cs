@@ -29,8 +29,8 @@ public sealed partial class AnalyzerListenerWorker : IAsyncDisposable
     private readonly CancellationTokenSource _cts;
     private Task? _runner;
 
-    // Host-query response support (protocols introduction §9). Single-slot: while
-    // a host query is in flight, data frames go to _queryTcs instead of Normalize.
+    // Host-query response support. Single-slot: while
+    // a host query is in flight, data frames go to _queryTcs instead of the driver's Parse.
     // Cleared on resolve/timeout/cancel.
     private readonly object _queryGate = new();
     private TaskCompletionSource<string?>? _queryTcs;
@@ -89,7 +89,7 @@ public sealed partial class AnalyzerListenerWorker : IAsyncDisposable
     }
 
     /// <summary>
-    /// Host-query response wait (protocols introduction §9): write the fetch's
+    /// Host-query response wait: write the fetch's
     /// driver-built wake-up frames, then collect incoming frames until one satisfies the
     /// driver's ResponseMatcher or the timeout elapses. The listen loop diverts
     /// matching-window data frames to this method instead of the outbox while it holds

@@ -6,7 +6,7 @@ namespace ZalmeVel.Service.Workers;
 /// <summary>
 /// Last-known-good copy of the heartbeat's connections block, on disk next to the agent DB.
 /// Without it a clinic PC whose firewall blocks talvavio.com comes up with zero
-/// connections and F1 never listens at all: the one place the product requires zero
+/// connections and the analyzer listeners never start at all: the one place the product requires zero
 /// network dependency is also the one place it would be dead on a restart.
 /// DPAPI-protected where applicable (it holds LIS passwords).
 /// </summary>

@@ -5,9 +5,9 @@ using ZalmeVel.Service.Cloud;
 namespace ZalmeVel.Service.Workers;
 
 /// <summary>
-/// Shared holder for the latest connection configuration polled by ConnectionPollWorker.
-/// Other workers (OutboxDispatcherWorker, AnalyzerListenerSupervisor) read it; only
-/// ConnectionPollWorker writes.
+/// Shared holder for the latest connection configuration received by HeartbeatWorker.
+/// Other workers (AnalyzerListenerSupervisor, FetchPollWorker, StatusReporter and others) read it;
+/// only HeartbeatWorker writes.
 /// </summary>
 public sealed class ConnectionSnapshot
 {
@@ -20,7 +20,7 @@ public sealed class ConnectionSnapshot
     /// <summary>Latest list, copied defensively.</summary>
     public IReadOnlyList<AgentConnection> Current { get { lock (_gate) return _connections; } }
 
-    /// <summary>Replace the contents atomically. Called by ConnectionPollWorker.</summary>
+    /// <summary>Replace the contents atomically. Called by HeartbeatWorker.</summary>
     public void Replace(IEnumerable<AgentConnection> next)
     {
         // The input is materialized outside the lock so a slow or lazy enumerable never holds

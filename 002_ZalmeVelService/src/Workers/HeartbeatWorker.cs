@@ -13,7 +13,7 @@ namespace ZalmeVel.Service.Workers;
 /// Keeps the agent registered with talvavio.com, adopts any changed config
 /// (connections created or edited in the dashboard), and kicks off a verify poll the moment
 /// a verify is requested. Until the first heartbeat lands, the other workers run off the
-/// on-disk config cache, so F1 keeps working even when talvavio.com is unreachable.
+/// on-disk config cache, so the analyzer listeners keep working even when talvavio.com is unreachable.
 /// The heartbeat also carries this agent's diagnostics, which is how the dashboard lets
 /// support see a Clinic PC's problems without logging in.
 /// </summary>
@@ -46,7 +46,7 @@ public sealed class HeartbeatWorker : BackgroundService
         var delay = TimeSpan.FromSeconds(60);
 
         // On a clinic PC the API can be unreachable for good (firewall, no internet): fall back
-        // to the last config that worked so F1 keeps listening instead of standing idle.
+        // to the last config that worked so the listeners keep listening instead of standing idle.
         var cached = ConfigCache.Load();
         // The cache is installed only into an empty snapshot, so connections already loaded by the
         // time this worker starts are never overwritten with older disk data.
@@ -98,14 +98,14 @@ public sealed class HeartbeatWorker : BackgroundService
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Heartbeat failed; will retry");
-                var reg = _tokens.Read();
+                var token = _tokens.Read();
                 // Registration is decided from the stored token here, because a failed call proves
                 // nothing about whether the agent is registered.
-                _diag.Registered = !string.IsNullOrEmpty(reg);
+                _diag.Registered = !string.IsNullOrEmpty(token);
                 // the two causes have different fixes — say which: talvavio distinguishes
                 // "token revoked" from a network/DNS error, and a blind "register again" just
                 // gives a clerk a search string that doesn't exist.
-                _diag.LastHeartbeatError = string.IsNullOrEmpty(reg)
+                _diag.LastHeartbeatError = string.IsNullOrEmpty(token)
                     ? "not registered (no token on this PC)"
                     : ex.Message.Contains("401")
                         ? "token rejected by talvavio.com (revoked?) — generate a new token and register again"

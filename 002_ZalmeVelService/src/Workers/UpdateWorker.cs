@@ -166,7 +166,7 @@ namespace ZalmeVel.Service.Workers {
             }
 
             // Quiet hours: unless forced, wait for the update window and for 10 minutes without analyzer activity.
-            bool force = u.now || ControlSignals_TakeOnce();
+            bool force = u.now || TakeUpdateNow();
             DateTimeOffset? lastRx = _diag.LastAnalyzerMessageAt();
             if (!force) {
                 if (!InWindow(u.window_start ?? "01:00", u.window_end ?? "04:00")) {
@@ -232,7 +232,7 @@ namespace ZalmeVel.Service.Workers {
         }
 
         /// <summary>Takes the "Apply update now" signal, or a request left pending by an earlier tick.</summary>
-        private bool ControlSignals_TakeOnce() => Control.ControlSignals.TakeUpdateNow() || _nowPending;
+        private bool TakeUpdateNow() => Control.ControlSignals.TakeUpdateNow() || _nowPending;
 
         /// <summary>If <c>pending.json</c> is still here on startup, the previous run started an update. This
         /// records whether the new version took effect and reports it.</summary>
@@ -259,7 +259,7 @@ namespace ZalmeVel.Service.Workers {
             // Blocks an immediate retry of a version that installed but didn't take.
             if (!ok) _state.MarkFailed(to, "service came back on the old version");
             Prune();
-            try { await _api.ReportEventAsync(new { events = new[] { new { type = ok ? "agent_updated" : "agent_update_failed", occurred_at = DateTimeOffset.Now, from, to = to, current = ThisAssembly.Version } } }, ct); } catch { }
+            try { await _api.ReportEventAsync(new { events = new[] { new { type = ok ? "agent_updated" : "agent_update_failed", occurred_at = DateTimeOffset.Now, from, to, current = ThisAssembly.Version } } }, ct); } catch { }
         }
 
         /// <summary>Keeps the two newest installers and deletes the rest.</summary>

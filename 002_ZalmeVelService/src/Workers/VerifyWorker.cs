@@ -64,7 +64,7 @@ public sealed class VerifyWorker : BackgroundService
     public static string TestMessage(string uid)
     {
         var now = DateTime.Now.ToString("yyyyMMddHHmmss");
-        return $"MSH|^~\\&|{TestSender}|AGENT|TALVAVIO|LAB|{now}||ORU^R01|VERIFY-{San(uid)}|T|2.5\r" +
+        return $"MSH|^~\\&|{TestSender}|AGENT|TALVAVIO|LAB|{now}||ORU^R01|VERIFY-{Sanitize(uid)}|T|2.5\r" +
                $"OBR|1||VERIFY|CONNECTION-TEST\r" +
                $"OBX|1|ST|VERIFY^Agent connection test||OK||||||F\r";
     }
@@ -72,7 +72,7 @@ public sealed class VerifyWorker : BackgroundService
     /// Keeps only letters and digits, up to 30, so the uid cannot inject HL7 separators like | or ^
     /// into MSH-10.
     /// </summary>
-    private static string San(string s) => new(s.Where(char.IsLetterOrDigit).Take(30).ToArray());
+    private static string Sanitize(string s) => new(s.Where(char.IsLetterOrDigit).Take(30).ToArray());
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -146,7 +146,7 @@ public sealed class VerifyWorker : BackgroundService
                 if (!_diag.Registered) continue;
 
                 // Send to the server already assigned — that's talvavio.com (test sent via normal talvavio URL).
-                var post = _snapshot.Current.Select(c => TapConfig.From(c).IngestUrl).FirstOrDefault(u => !string.IsNullOrWhiteSpace(u))
+                var ingestUrl = _snapshot.Current.Select(c => TapConfig.From(c).IngestUrl).FirstOrDefault(u => !string.IsNullOrWhiteSpace(u))
                            ?? "https://talvavio.com/app/api/connect/ingest.php";
                 // Guid makes each test uid unique, so confirmations from different runs or PCs
                 // cannot match.
@@ -154,7 +154,7 @@ public sealed class VerifyWorker : BackgroundService
                 // Set before Enqueue so a fast confirmation is not missed; cleared again if
                 // Enqueue fails.
                 _diag.PendingVerifyUid = uid; _diag.VerifyStartedAt = DateTimeOffset.Now;
-                var item = new RawForwarder.SpoolItem(0, "hl7v2", TestMessage(uid), "verify", post, DateTimeOffset.Now, "")
+                var item = new RawForwarder.SpoolItem(0, "hl7v2", TestMessage(uid), "verify", ingestUrl, DateTimeOffset.Now, "")
                            { uid = uid, test = true };
                 if (!_fwd.Enqueue(item))
                 {
