@@ -383,9 +383,9 @@ public static class DataSourceScout
     /// </summary>
     private static async Task<(int, string?, string?)> DateSpan(
         TapDbConfig db, string dateCol, string? timeCol, string table,
-        string qo, string qc, CancellationToken ct)
+        string quoteOpen, string quoteClose, CancellationToken ct)
     {
-        string Q(string x) => qo + x.Replace(qc, qc + qc) + qc;
+        string Q(string x) => quoteOpen + x.Replace(quoteClose, quoteClose + quoteClose) + quoteClose;
         var sql = "SELECT " + Q(dateCol) + (timeCol is null ? "" : ", " + Q(timeCol)) + " FROM " + string.Join(".", table.Split('.', 2).Select(Q));
         int n = 0; string? first = null, last = null;
         bool header = true;
@@ -504,11 +504,11 @@ public static class DataSourceScout
                     if (p.Id <= 4) continue;
                     exe = ExePath(p.Id);
                     if (exe == null || exe.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase)) continue;
-                    var product = ""; try { product = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).CompanyName ?? ""; } catch { }
+                    var company = ""; try { company = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).CompanyName ?? ""; } catch { }
                     // An unknown process stays only when its path or company names an analyzer
                     // maker and neither names a common desktop or remote-access vendor.
-                    if (!AnalyzerMakers.IsMatch(exe) && !AnalyzerMakers.IsMatch(product)) continue;
-                    if (Regex.IsMatch(exe + " " + product,
+                    if (!AnalyzerMakers.IsMatch(exe) && !AnalyzerMakers.IsMatch(company)) continue;
+                    if (Regex.IsMatch(exe + " " + company,
                             @"(microsoft|google|mozilla|adobe|intel|nvidia|realtek|talvavio|ultraviewer|teamviewer|anydesk)",
                             RegexOptions.IgnoreCase)) continue;
                 }
@@ -625,7 +625,7 @@ public static class DataSourceScout
                         await Describe(item, SqlServerSchema(conn),
                             new("sqlserver", host, null, n, null, null, null, 15, null, null, null), "[", "]", budget.Token);
                     }
-                    catch (Exception db) { item["error"] = db.Message; }
+                    catch (Exception ex) { item["error"] = ex.Message; }
                 }
             }
             catch (Exception ex)
@@ -651,14 +651,14 @@ public static class DataSourceScout
         return outList;
     }
 
-    private static async Task Describe(Dictionary<string, object?> item, List<TableInfo> tables, TapDbConfig db, string qo, string qc, CancellationToken ct)
+    private static async Task Describe(Dictionary<string, object?> item, List<TableInfo> tables, TapDbConfig db, string quoteOpen, string quoteClose, CancellationToken ct)
     {
         // Proposals and date spans only for the three best QC candidates; the
         // table list shows QC-named tables first and their columns only.
         item["table_count"] = tables.Count;
         // Only three candidates per source get a date-span read, ranked by score and then by row
         // count.
-        var cand = tables.Select(t => (t, s: Suggest(t.Name, t.Cols, t.Rows, qo, qc)))
+        var cand = tables.Select(t => (t, s: Suggest(t.Name, t.Cols, t.Rows, quoteOpen, quoteClose)))
             .Where(x => x.s != null).OrderByDescending(x => x.s!.Score).ThenByDescending(x => x.t.Rows).Take(3).ToList();
         // The table list is capped at 40, QC-named tables first, and columns are listed only for
         // those tables.
@@ -673,7 +673,7 @@ public static class DataSourceScout
                 ["date_column"] = s.DateColumn, ["time_column"] = s.TimeColumn,
                 ["map"] = s.Map, ["score"] = s.Score, ["rows"] = t.Rows, ["confidence"] = s.Confidence
             };
-            try { var (dn, first, last) = await DateSpan(db, s.Map["date"], s.Map.GetValueOrDefault("time"), t.Name, qo, qc, ct);
+            try { var (dn, first, last) = await DateSpan(db, s.Map["date"], s.Map.GetValueOrDefault("time"), t.Name, quoteOpen, quoteClose, ct);
                   o["dated_rows"] = dn; o["first"] = first; o["last"] = last;
                   // Cannot be verified when it holds no dated row.
                   if (dn == 0) o["confidence"] = "low"; }
@@ -690,9 +690,9 @@ public static class DataSourceScout
     private static List<string> SqlInstances()
     {
         var found = new List<string>();
-        var (rc, host) = SysRun.Run("sc", "query type= service state= all", 15000);
+        var (rc, output) = SysRun.Run("sc", "query type= service state= all", 15000);
         if (rc != 0) return found;
-        foreach (Match m in Regex.Matches(host, @"SERVICE_NAME:\s*(MSSQL\$[^\s]+|MSSQLSERVER)\s*$", RegexOptions.Multiline))
+        foreach (Match m in Regex.Matches(output, @"SERVICE_NAME:\s*(MSSQL\$[^\s]+|MSSQLSERVER)\s*$", RegexOptions.Multiline))
             found.Add(m.Groups[1].Value.StartsWith("MSSQL$") ? m.Groups[1].Value[6..] : "MSSQLSERVER");
         // At most four instances are tried.
         return found.Distinct().Take(4).ToList();

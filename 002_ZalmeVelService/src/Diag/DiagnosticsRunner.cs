@@ -505,26 +505,26 @@ public sealed class DiagnosticsRunner
                 {
                     // Any LIS link on this PC, preferably an inbound one, means the analyzer can
                     // be read in place. The engineer setup is only the fallback.
-                    var evLink = lisLinks.FirstOrDefault(l => l.Direction == "inbound") ?? lisLinks.FirstOrDefault();
-                    var analyzerIp = evLink?.AnalyzerIp;
+                    var lisLink = lisLinks.FirstOrDefault(l => l.Direction == "inbound") ?? lisLinks.FirstOrDefault();
+                    var analyzerIp = lisLink?.AnalyzerIp;
                     // The host IP shown to the engineer is the local address on the analyzer's
                     // subnet when that subnet is known. Otherwise it is the address that has a
                     // gateway, then the first address, then a placeholder text.
-                    var channel = BestLocalIp(privIps, analyzerIp);
-                    instructions.Add(new { connection_id = c.ConnectionId, name, host_ip = channel, port = c.ListenPort });
-                    if (evLink is not null)
-                        suggestions.Add(new { type = "zero_touch", connection_id = c.ConnectionId, channel = evLink.AnalyzerIp, direction = evLink.Direction, eth_in_port = evLink.Direction == "inbound" ? evLink.LocalPort : 0, eth_out_port = evLink.Direction == "outbound" ? evLink.AnalyzerPort : 0, program = evLink.Process });
+                    var hostIp = BestLocalIp(privIps, analyzerIp);
+                    instructions.Add(new { connection_id = c.ConnectionId, name, host_ip = hostIp, port = c.ListenPort });
+                    if (lisLink is not null)
+                        suggestions.Add(new { type = "zero_touch", connection_id = c.ConnectionId, channel = lisLink.AnalyzerIp, direction = lisLink.Direction, eth_in_port = lisLink.Direction == "inbound" ? lisLink.LocalPort : 0, eth_out_port = lisLink.Direction == "outbound" ? lisLink.AnalyzerPort : 0, program = lisLink.Process });
                     checks.Add(new("analyzer", "warn", $"{name}: analyzer has not connected yet",
                         $"{name}: एनालाइज़र अभी तक कनेक्ट नहीं हुआ",
-                        evLink is null
+                        lisLink is null
                             ? $"If the lab has LIS software, install the agent on the LIS computer instead - then nothing changes on the analyzer. " +
-                              $"Otherwise the analyzer company's engineer sets: host IP {channel}, port {c.ListenPort} (print the engineer sheet from the test page)."
-                            : $"The analyzer at {evLink.AnalyzerIp} already sends to the LIS ({evLink.Process}) on this PC - " +
+                              $"Otherwise the analyzer company's engineer sets: host IP {hostIp}, port {c.ListenPort} (print the engineer sheet from the test page)."
+                            : $"The analyzer at {lisLink.AnalyzerIp} already sends to the LIS ({lisLink.Process}) on this PC - " +
                               $"TalvaVio can read that copy without changing the analyzer (zero-touch).",
-                        evLink is null
+                        lisLink is null
                             ? $"अगर लैब में LIS सॉफ़्टवेयर है तो एजेंट LIS वाले कंप्यूटर पर इंस्टॉल करें - तब एनालाइज़र में कुछ नहीं बदलना पड़ेगा। " +
-                              $"नहीं तो एनालाइज़र कंपनी का इंजीनियर सेट करेगा: IP {channel}, पोर्ट {c.ListenPort}।"
-                            : $"एनालाइज़र {evLink.AnalyzerIp} इसी PC पर LIS ({evLink.Process}) को पहले से भेज रहा है - TalvaVio बिना एनालाइज़र बदले इसे पढ़ सकता है।",
+                              $"नहीं तो एनालाइज़र कंपनी का इंजीनियर सेट करेगा: IP {hostIp}, पोर्ट {c.ListenPort}।"
+                            : $"एनालाइज़र {lisLink.AnalyzerIp} इसी PC पर LIS ({lisLink.Process}) को पहले से भेज रहा है - TalvaVio बिना एनालाइज़र बदले इसे पढ़ सकता है।",
                         null, c.ConnectionId));
                 }
             }
@@ -572,15 +572,15 @@ public sealed class DiagnosticsRunner
                     var nextStep = (ov?.Step ?? -1) + 1;
                     if (autoFix && nextStep < LocalOverrides.Candidates.Length)
                     {
-                        var c2 = LocalOverrides.Candidates[nextStep];
-                        LocalOverrides.Set(c.ConnectionId, new LocalOverrides.SerialLine(c2.baud, c2.db, c2.parity, c2.stop, nextStep, false));
+                        var candidate = LocalOverrides.Candidates[nextStep];
+                        LocalOverrides.Set(c.ConnectionId, new LocalOverrides.SerialLine(candidate.baud, candidate.db, candidate.parity, candidate.stop, nextStep, false));
                         if (!ChangeJournal.Has("serial-override:" + c.ConnectionId))
                             ChangeJournal.Add("serial-override:" + c.ConnectionId, "Serial line settings for " + name + " are being found automatically");
                         // The counters are reset so the next run judges only data received under
                         // the new settings and not bytes from the old ones.
                         Interlocked.Exchange(ref dto.NoiseBytes, 0); Interlocked.Exchange(ref dto.CleanBytes, 0); Interlocked.Exchange(ref dto.BytesFromAnalyzer, 0);
-                        checks.Add(new("baud", "fixed", $"{name}: data was garbled - now trying {c2.baud} baud {c2.db}-{c2.parity[0]}-{c2.stop}",
-                            $"{name}: डेटा बिगड़ा आ रहा था - अब {c2.baud} बॉड आज़माया जा रहा है",
+                        checks.Add(new("baud", "fixed", $"{name}: data was garbled - now trying {candidate.baud} baud {candidate.db}-{candidate.parity[0]}-{candidate.stop}",
+                            $"{name}: डेटा बिगड़ा आ रहा था - अब {candidate.baud} बॉड आज़माया जा रहा है",
                             "Send one more QC from the analyzer; the agent keeps trying until the data reads correctly.",
                             "एनालाइज़र से एक और QC भेजें; सही सेटिंग मिलने तक एजेंट कोशिश करता रहेगा।", $"noise {dto.NoiseRatio:P0}", c.ConnectionId));
                     }
@@ -651,7 +651,7 @@ public sealed class DiagnosticsRunner
                 program = a.GetValueOrDefault("lis_program") ?? a.GetValueOrDefault("program"),
                 match = Profiles.AnalyzerProfiles.Match(null, new[] { a.GetValueOrDefault("lis_program") as string ?? "", a.GetValueOrDefault("program") as string ?? "", a.GetValueOrDefault("analyzer_program") as string ?? "" }.Where(x => x != ""))
             }).Where(x => x.match != null).ToList(),
-            ["profile_library"] = "2026.11.1",
+            ["profile_library"] = Profiles.AnalyzerProfiles.LibraryVersion,
             ["data_sources"] = dataSources,
             ["suggestions"] = suggestions,
             ["network"] = new { ips = privIps.Select(i => new { ip = i.Ip, prefix = i.Prefix, gateway = i.Gateway, nic = i.Interface }),
@@ -739,30 +739,30 @@ public sealed class DiagnosticsRunner
         /* Allow all our own listeners.  One rule for the program plus one per
            agent port so an operator can see them in Windows Firewall. */
         string progExe = Environment.ProcessPath ?? "";
-        var fixed1 = new List<string>();
+        var opened = new List<string>();
         if (!hasRule && autoFix && progExe.Length > 0)
         {
             var (code, _) = SysRun.Run("netsh", $"advfirewall firewall add rule name=\"{FirewallRule}\" dir=in action=allow program=\"{progExe}\" enable=yes profile=any");
-            if (code == 0) { hasRule = true; fixed1.Add("program"); ChangeJournal.Add("fw-program", "Allowed ZalmeVel through Windows Firewall", "netsh", "advfirewall firewall delete rule name=\"TalvaVio Analyzer Agent\""); }
+            if (code == 0) { hasRule = true; opened.Add("program"); ChangeJournal.Add("fw-program", "Allowed ZalmeVel through Windows Firewall", "netsh", $"advfirewall firewall delete rule name=\"{FirewallRule}\""); }
         }
         foreach (var port in ports)
         {
-            string pr = $"ZalmeVel port {port}";
-            var (pc2, prul) = SysRun.Run("netsh", $"advfirewall firewall show rule name=\"{pr}\"");
-            if (pc2 != 0 || !prul.Contains(pr))
+            string portRuleName = $"ZalmeVel port {port}";
+            var (portRc, portRule) = SysRun.Run("netsh", $"advfirewall firewall show rule name=\"{portRuleName}\"");
+            if (portRc != 0 || !portRule.Contains(portRuleName))
             {
                 // Without auto-fix, a missing port rule marks the firewall as not open, even if
                 // the program rule exists.
                 if (!autoFix) { hasRule = false; continue; }
-                var (code, _) = SysRun.Run("netsh", $"advfirewall firewall add rule name=\"{pr}\" dir=in action=allow protocol=TCP localport={port} enable=yes profile=any");
-                if (code == 0) { fixed1.Add("port " + port); ChangeJournal.Add("fw-port-" + port, $"Opened port {port} in Windows Firewall", "netsh", "advfirewall firewall delete rule name=\"" + pr + "\""); }
+                var (code, _) = SysRun.Run("netsh", $"advfirewall firewall add rule name=\"{portRuleName}\" dir=in action=allow protocol=TCP localport={port} enable=yes profile=any");
+                if (code == 0) { opened.Add("port " + port); ChangeJournal.Add("fw-port-" + port, $"Opened port {port} in Windows Firewall", "netsh", "advfirewall firewall delete rule name=\"" + portRuleName + "\""); }
             }
         }
-        if (fixed1.Count > 0)
+        if (opened.Count > 0)
             list.Add(new DiagCheck("firewall", "fixed",
                 "Windows Firewall was blocking - opened for TalvaVio",
                 "Windows फ़ायरवॉल रोक रहा था - TalvaVio के लिए खोल दिया",
-                extra: string.Join(", ", fixed1)));
+                extra: string.Join(", ", opened)));
         else if (!hasRule && on)
             list.Add(new DiagCheck("firewall", "fail", "Windows Firewall may block the analyzer",
                 "Windows फ़ायरवॉल एनालाइज़र को रोक सकता है",
@@ -775,13 +775,13 @@ public sealed class DiagnosticsRunner
     static DiagCheck? CheckSleep(bool autoFix)
     {
         /* current standby timeout in seconds (0 = never) */
-        var (qc, q) = SysRun.Run("powercfg", "/query SCHEME_CURRENT SUB_SLEEP STANDBYIDLE");
+        var (rc, output) = SysRun.Run("powercfg", "/query SCHEME_CURRENT SUB_SLEEP STANDBYIDLE");
         // The hex values are parsed in the order powercfg prints them, and a result with fewer
         // than two is ignored. The values are seconds, so ac / 60 gives minutes; for example
         // 0x00000708 is 1800 seconds, which is 30 minutes.
-        var vals = Regex.Matches(q, @"0x([0-9a-fA-F]{8})").Select(m => Convert.ToInt64(m.Groups[1].Value, 16)).ToList();
+        var vals = Regex.Matches(output, @"0x([0-9a-fA-F]{8})").Select(m => Convert.ToInt64(m.Groups[1].Value, 16)).ToList();
         /* AC value is the second-to-last of the two numbers shown */
-        if (qc != 0 || vals.Count < 2) return null;
+        if (rc != 0 || vals.Count < 2) return null;
         long ac = vals[vals.Count - 2];
         if (ac == 0) return new DiagCheck("sleep", "pass", "PC does not go to sleep", "PC स्लीप में नहीं जाता");
         if (autoFix)

@@ -16,13 +16,13 @@ public sealed class DiagRequests
     /// Guards _pending so Request and Take never interleave; a later Request before Take overwrites
     /// the earlier id, so only the newest request gets answered.
     /// </summary>
-    private readonly object _g = new();
+    private readonly object _gate = new();
     private long? _pending;
-    public void Request(long id) { lock (_g) _pending = id; }
+    public void Request(long id) { lock (_gate) _pending = id; }
     /// <summary>
     /// Take clears the slot, so each request triggers at most one run.
     /// </summary>
-    public long? Take() { lock (_g) { var p = _pending; _pending = null; return p; } }
+    public long? Take() { lock (_gate) { var p = _pending; _pending = null; return p; } }
 }
 
 public sealed class DiagnosticsWorker : BackgroundService
@@ -87,14 +87,14 @@ public sealed class DiagnosticsWorker : BackgroundService
                     // single diagnostics pass for them. At most once every 60 s, and only while a listener is waiting.
                     lastDiscovery = DateTimeOffset.Now;
                     var rows = NetScan.TcpTable();
-                    var mine = NetScan.LocalIps().Select(i => i.Ip).ToHashSet();
+                    var localIps = NetScan.LocalIps().Select(i => i.Ip).ToHashSet();
                     var selfPid = Environment.ProcessId;
                     // our own ports, so our sockets are not taken for analyser links
-                    var mineP = rows.Where(r => r.Pid == selfPid).Select(r => r.Local.Port).ToHashSet();
+                    var ownPorts = rows.Where(r => r.Pid == selfPid).Select(r => r.Local.Port).ToHashSet();
                     // Sorted so the same set of links always yields the same signature and the
                     // rising-edge compare is stable.
                     var sig = string.Join("|",
-                        NetScan.FindLisLinks(rows, NetScan.ProcessName, mine, mineP)
+                        NetScan.FindLisLinks(rows, NetScan.ProcessName, localIps, ownPorts)
                             .Select(l => l.AnalyzerIp + ":" + l.LocalPort + ":" + l.AnalyzerPort).OrderBy(x => x));
                     // An empty set never triggers, and lastLinks is not reset when links vanish,
                     // so the same set reappearing does not re-run.

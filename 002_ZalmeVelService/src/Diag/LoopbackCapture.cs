@@ -37,7 +37,7 @@ public static class LoopbackCapture
             // would prove nothing we rely on.
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
             sock.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
+            sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
             // ReceiveAll switches the socket into promiscuous receive; this throws without
             // sufficient rights, caught below as "not available".
             sock.IOControl(IOControlCode.ReceiveAll, BitConverter.GetBytes(1), new byte[4]);

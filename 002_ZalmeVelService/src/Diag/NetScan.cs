@@ -45,12 +45,12 @@ public static class NetScan
             {
                 if (nic.OperationalStatus != OperationalStatus.Up ||
                     nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                var ip = nic.GetIPProperties();
+                var props = nic.GetIPProperties();
                 // The first IPv4 gateway of the NIC, or null when it has none; every address on
                 // the NIC shares it.
-                var gw = ip.GatewayAddresses.Select(g => g.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
+                var gw = props.GatewayAddresses.Select(g => g.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
                 var mac = nic.GetPhysicalAddress()?.ToString();
-                foreach (var u in ip.UnicastAddresses)
+                foreach (var u in props.UnicastAddresses)
                 {
                     if (u.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                     var addr = u.Address.ToString();
@@ -225,7 +225,7 @@ public static class NetScan
     public static HashSet<string> FindDataManagers(List<LisLink> lisLinks, List<LocalLink> localLinks,
         Func<int, bool> isAnalyzerMaker)
     {
-        var willing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var managers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var g in lisLinks.GroupBy(l => l.Process, StringComparer.OrdinalIgnoreCase))
         {
             // A process that accepts a connection from a device is left out of the candidate set
@@ -238,9 +238,9 @@ public static class NetScan
             // qualify through the two-port test.
             try { isAnalyzerProgram = isAnalyzerMaker(g.First().Pid) || DataSourceScout.AnalyzerMakers.IsMatch(g.Key); }
             catch { }
-            if (twoAnalyzersOneName || isAnalyzerProgram) willing.Add(g.Key);
+            if (twoAnalyzersOneName || isAnalyzerProgram) managers.Add(g.Key);
         }
-        return willing;
+        return managers;
     }
 
     /// <summary>Same vendor when the names share a 5-char prefix, or the install paths share

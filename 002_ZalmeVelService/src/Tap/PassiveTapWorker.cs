@@ -242,7 +242,7 @@ public sealed class PassiveTapWorker : IAsyncDisposable
                     s.Bind(new IPEndPoint(ip, 0));
                     // The socket options must come after Bind: SIO_RCVALL only works on a raw
                     // socket already bound to one interface address.
-                    s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
+                    s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
                     // The 4-byte input value 1 switches on receive-all mode for that interface.
                     s.IOControl(IOControlCode.ReceiveAll, BitConverter.GetBytes(1), new byte[4]);
                 }
