@@ -111,7 +111,7 @@ public static class AccessBridge
         return (null, "no Access driver could open the file" + (string.IsNullOrEmpty(lastError) ? "" : ": " + lastError));
     }
 
-    const string Open = """
+    const string OpenScript = """
 $ErrorActionPreference='Stop'
 $c=$null; $err=''
 foreach($pv in 'Microsoft.ACE.OLEDB.16.0','Microsoft.ACE.OLEDB.12.0','Microsoft.Jet.OLEDB.4.0'){
@@ -167,7 +167,7 @@ $w=New-Object IO.StreamWriter($env:QCN_OUT,$false,(New-Object Text.UTF8Encoding(
     }
 
     // In the query output, TSV escaping (tab/newline → space) keeps one record per line.
-    const string SchemaScript = Open + """
+    const string SchemaScript = OpenScript + """
 try {
 $ts=$c.GetOleDbSchemaTable([Data.OleDb.OleDbSchemaGuid]::Tables,@($null,$null,$null,'TABLE'))
 foreach($t in $ts.Rows){ $tn=[string]$t.TABLE_NAME
@@ -179,7 +179,7 @@ foreach($t in $ts.Rows){ $tn=[string]$t.TABLE_NAME
 } finally { $w.Close(); $c.Close() }
 """;
 
-    const string QueryScript = Open + """
+    const string QueryScript = OpenScript + """
 try {
 $cm=$c.CreateCommand(); $cm.CommandText=$env:QCN_SQL; $cm.CommandTimeout=[int]$env:QCN_TMO; $r=$cm.ExecuteReader()
 $h=@(); for($i=0;$i -lt $r.FieldCount;$i++){ $h+=$r.GetName($i) }; $w.WriteLine(($h -join "`t"))

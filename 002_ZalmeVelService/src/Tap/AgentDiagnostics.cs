@@ -51,7 +51,7 @@ public sealed class AgentDiagnostics
     /// <summary>
     /// Verdict for THIS PC.
     /// </summary>
-    private string Verdict(ListenerDiag[] ls, ref long detected, ref DateTimeOffset? connected)
+    private string Verdict(ListenerDiag[] ls, long detected, DateTimeOffset? connected)
     {
         if (!Registered) return "not_registered";
         // The checks run in order and the first match wins. A ready PC with at least one
@@ -137,7 +137,7 @@ public sealed class AgentDiagnostics
 
         return new
         {
-            verdict      = Verdict(ls, ref detected, ref connected),
+            verdict      = Verdict(ls, detected, connected),
             // 1. the analyzer
             analyzerConnectedAt    = connected,
             qcDetected             = detected,
@@ -200,9 +200,9 @@ public sealed class AgentDiagnostics
 
             var seen = Interlocked.Read(ref l.MessagesSeen);
             var qc   = Interlocked.Read(ref l.QcForwarded);
-            var not  = Interlocked.Read(ref l.NonQcSkipped);
-            line.Append($" — messages: {seen} total, {qc} QC sent to TalvaVio, {not} patient/other kept in lab");
-            if (l.LastMessageAt is { } last) line.Append($" — last message {Ago(l.LastMessageAt)}");
+            var nonQc = Interlocked.Read(ref l.NonQcSkipped);
+            line.Append($" — messages: {seen} total, {qc} QC sent to TalvaVio, {nonQc} patient/other kept in lab");
+            if (l.LastMessageAt is not null) line.Append($" — last message {Ago(l.LastMessageAt)}");
 
             // The silent case: bytes arrive, nothing ever parses as a message.
             var bytes = Interlocked.Read(ref l.BytesFromAnalyzer);

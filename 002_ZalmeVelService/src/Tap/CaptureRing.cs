@@ -15,8 +15,8 @@ public static class CaptureRing
 
     private static readonly (byte b, string name)[] Controls =
     [
-        (0x02, "STX"), (0x03, "ETX"), (0x17, "ETB"), (0x05, "ENQ"), (0x06, "ACK"), (0x15, "NAK"),
-        (0x04, "EOT"), (0x0B, "VT"), (0x1C, "FS"), (0x0D, "CR"), (0x0A, "LF"),
+        (TapFramer.STX, "STX"), (TapFramer.ETX, "ETX"), (TapFramer.ETB, "ETB"), (TapFramer.ENQ, "ENQ"), (TapFramer.ACK, "ACK"), (TapFramer.NAK, "NAK"),
+        (TapFramer.EOT, "EOT"), (TapFramer.VT, "VT"), (TapFramer.FS, "FS"), (TapFramer.CR, "CR"), (TapFramer.LF, "LF"),
     ];
 
     internal static bool IsControl(byte b) => Array.Exists(Controls, c => c.b == b);

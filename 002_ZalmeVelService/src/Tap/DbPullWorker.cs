@@ -442,27 +442,27 @@ public sealed class DbPullWorker : IAsyncDisposable
 
     private sealed class DateFilter
     {
-        public bool Active => _d >= 0;
-        private readonly int _d = -1, _t = -1;   // single date column (+ split time column)
+        public bool Active => _dateIndex >= 0;
+        private readonly int _dateIndex = -1, _timeIndex = -1;   // single date column (+ split time column)
         public int Unparsed;
         public DateFilter(TapDbConfig db, string[] cols)
         {
             if (string.IsNullOrWhiteSpace(db.DateColumn)) return;
-            _d = Array.FindIndex(cols, c => c.Equals(db.DateColumn, StringComparison.OrdinalIgnoreCase));
+            _dateIndex = Array.FindIndex(cols, c => c.Equals(db.DateColumn, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrWhiteSpace(db.TimeColumn))
-                _t = Array.FindIndex(cols, c => c.Equals(db.TimeColumn, StringComparison.OrdinalIgnoreCase));
+                _timeIndex = Array.FindIndex(cols, c => c.Equals(db.TimeColumn, StringComparison.OrdinalIgnoreCase));
             // A configured date column that is missing from the result fails the whole pull,
             // rather than silently disabling the filter.
-            if (_d < 0) throw new InvalidOperationException($"date column '{db.DateColumn}' is not in the query result");
+            if (_dateIndex < 0) throw new InvalidOperationException($"date column '{db.DateColumn}' is not in the query result");
         }
         public string? When(string[] row)   // canonical "yyyy-MM-dd HH:mm:ss", or null when unparseable
         {
-            var norm = QcDates.Normalize(_d < row.Length ? row[_d] : null, _t >= 0 && _t < row.Length ? row[_t] : null);
+            var norm = QcDates.Normalize(_dateIndex < row.Length ? row[_dateIndex] : null, _timeIndex >= 0 && _timeIndex < row.Length ? row[_timeIndex] : null);
             if (norm is null) { Unparsed++; return null; }
             // The row is rewritten in place, so the written file carries the normalised date and
             // an emptied time column.
-            row[_d] = norm;
-            if (_t >= 0 && _t < row.Length) row[_t] = "";   // the time is merged into the date cell
+            row[_dateIndex] = norm;
+            if (_timeIndex >= 0 && _timeIndex < row.Length) row[_timeIndex] = "";   // the time is merged into the date cell
             return norm;
         }
     }

@@ -61,7 +61,7 @@ public sealed class ListenerDiag
     {
         int clean = 0;
         foreach (var b in data)
-            if (b is >= 0x20 and < 0x7F || CaptureRing.IsControl(b) || b == (byte)'\t') clean++;
+            if (b is >= 0x20 and < 0x7F || CaptureRing.IsControl(b) || b == '\t') clean++;
         Interlocked.Add(ref CleanBytes, clean);
         Interlocked.Add(ref NoiseBytes, data.Length - clean);
     }

@@ -45,8 +45,7 @@ public static class QcDates
             var h = m.Groups[4].Value; // 12-hour clock + AM/PM
             if (h.Length > 0 && m.Groups[7].Success)
             {
-                var hour = Hour12(int.Parse(h), m.Groups[7].Value);
-                h = hour.ToString();
+                h = Hour12(int.Parse(h), m.Groups[7].Value).ToString();
             }
             d = dayFirst
                 ? Make(Year(m.Groups[3].Value), b.ToString(), a.ToString(), h, m.Groups[5].Value, m.Groups[6].Value)

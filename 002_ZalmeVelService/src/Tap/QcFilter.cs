@@ -86,12 +86,12 @@ public static class QcFilter
         if (m.Length > 2 && m[0] == 'D' && !m.Contains('|'))
         {
             string t = m[..2];
-            bool counter = t is "DB" or "DE"; // requests, not results
+            bool isRequest = t is "DB" or "DE"; // requests, not results
             // For AU, the 18 characters after the two-letter type are read as the sample id, only
             // if the frame is longer than 20.
-            bool qc = t == "DQ" || (!counter && Rule(ruleType, rv, m.Length > 20 ? m.Substring(2, 18).Trim() : "", "", "", ""));
+            bool qc = t == "DQ" || (!isRequest && Rule(ruleType, rv, m.Length > 20 ? m.Substring(2, 18).Trim() : "", "", "", ""));
             // DB and DE requests are neither results nor QC.
-            return new(!counter, !counter && qc, $"AU {t} len={m.Length}");
+            return new(!isRequest, !isRequest && qc, $"AU {t} len={m.Length}");
         }
         if (m.Length > 6 && m[0] is 'A' or 'B' or 'C' && !m.Contains('|'))
             return new(true, m[0] != 'A' || Rule(ruleType, rv, m.Length > 11 ? m.Substring(1, 10) : "", "", "", ""), $"Mindray 8ID record {m[0]} len={m.Length}");
@@ -293,8 +293,8 @@ public static class QcFilter
 
         // Specimen groups: control groups forward, patient groups out
         var front = new List<Seg>();
-        var groups = new List<(Seg? sid, List<Seg> pre, List<List<Seg>> grp)>();
-        (Seg? sid, List<Seg> pre, List<List<Seg>> grp)? g = null;
+        var groups = new List<(Seg? pidSeg, List<Seg> pre, List<List<Seg>> grp)>();
+        (Seg? pidSeg, List<Seg> pre, List<List<Seg>> grp)? g = null;
         List<Seg>? cur = null;
         foreach (var s in segs)
         {
@@ -342,7 +342,7 @@ public static class QcFilter
         }
 
         var outSegs = new List<string>(front.Select(h => h.Text));
-        int keptAll = 0, total2 = 0;
+        int keptAll = 0, removed = 0;
         foreach (var (pidSeg, pre, grp) in groups)
         {
             string pid3 = pidSeg == null ? "" : First(pidSeg.F.Length > 3 ? pidSeg.F[3] : "");
@@ -350,7 +350,7 @@ public static class QcFilter
             int q = flags.Count(x => x);
             // Counts removed patient groups; groups of a patient block with no control are still
             // counted.
-            total2 += flags.Count - q;
+            removed += flags.Count - q;
             if (q == 0) continue;
             keptAll += q;
             if (pidSeg != null)
@@ -368,13 +368,13 @@ public static class QcFilter
             for (int i = 0; i < grp.Count; i++)
                 if (flags[i]) outSegs.AddRange(grp[i].Select(x => x.Text));
         }
-        if (keptAll == 0) return new(ExtractKind.NothingQc, null, 0, total2, "no control group");
+        if (keptAll == 0) return new(ExtractKind.NothingQc, null, 0, removed, "no control group");
         var outMsg = string.Join("\r", outSegs) + "\r";
         // A rebuild that reproduces every input line in order is reported as Unchanged and returns
         // the original text, so the caller does not see a Rebuilt message that differs only in
         // line endings.
-        if (total2 == 0 && outMsg.TrimEnd('\r') == string.Join("\r", lines)) return new(ExtractKind.Unchanged, msg, keptAll, 0, "all groups are controls");
-        return new(ExtractKind.Rebuilt, outMsg, keptAll, total2, total2 > 0 ? $"kept {keptAll} control group(s), removed {total2} patient group(s)" : $"controls only; patient identification removed");
+        if (removed == 0 && outMsg.TrimEnd('\r') == string.Join("\r", lines)) return new(ExtractKind.Unchanged, msg, keptAll, 0, "all groups are controls");
+        return new(ExtractKind.Rebuilt, outMsg, keptAll, removed, removed > 0 ? $"kept {keptAll} control group(s), removed {removed} patient group(s)" : $"controls only; patient identification removed");
     }
 
     // ASTM: H, then P blocks with their O orders, then L. Without any O record the transmission is judged as one sample and forwarded as is.
@@ -409,7 +409,7 @@ public static class QcFilter
         }
 
         var preH = new List<string> { all[0] };
-        string? bslH = null;
+        string? terminator = null;
         var blocks = new List<(string? pid, List<List<string>> orders)>();
         (string? pid, List<List<string>> orders)? block = null;
         List<string>? order = null;
@@ -422,7 +422,7 @@ public static class QcFilter
                     if (block == null) { block = (null, new List<List<string>>()); blocks.Add(block.Value); }
                     order = new() { ln }; block.Value.orders.Add(order);
                     break;
-                case 'L': bslH = ln; break;
+                case 'L': terminator = ln; break;
                 // Records before the first block ride along with H; C/M records of a block outside its orders are dropped with it, anything else there cannot be placed
                 default:  if (order != null) order.Add(ln);
                           else if (block == null) preH.Add(ln);
@@ -462,7 +462,7 @@ public static class QcFilter
         if (keptAll == 0) return new(ExtractKind.NothingQc, null, 0, removed, "no control order");
         // A missing terminator is replaced by "L|1|N", using the transmission's own field
         // separator.
-        kept.Add(bslH ?? $"L{fs}1{fs}N");
+        kept.Add(terminator ?? $"L{fs}1{fs}N");
         // Unchanged here returns the original text, which keeps any frame numbers and STX that the
         // rebuild strips.
         if (removed == 0 && !genuine) return new(ExtractKind.Unchanged, msg, keptAll, 0, "all orders are controls");
@@ -511,6 +511,5 @@ public static class QcFilter
         public string Id = "";
         public string Text = "";
         public string[] F = Array.Empty<string>();
-        public Seg() { }
     }
 }

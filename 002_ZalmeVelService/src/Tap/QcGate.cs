@@ -50,24 +50,24 @@ public static class QcGate
 
     // Extraction runs only after the message is known to hold QC, so each mixed message is parsed
     // twice.
-    var ex2 = QcFilter.ExtractQcOnly(protocol, msg, cfg.QcRuleType, cfg.QcRuleValue, cfg.QcSampleIdPattern);
-    switch (ex2.Kind)
+    var extraction = QcFilter.ExtractQcOnly(protocol, msg, cfg.QcRuleType, cfg.QcRuleValue, cfg.QcSampleIdPattern);
+    switch (extraction.Kind)
     {
       case QcFilter.ExtractKind.Unchanged:
         Interlocked.Increment(ref d.QcForwarded);
-        return new Decision(true, msg, ex2.Note);
+        return new Decision(true, msg, extraction.Note);
       case QcFilter.ExtractKind.Rebuilt:
         Interlocked.Increment(ref d.QcForwarded);
         Interlocked.Increment(ref d.MixedSplit);
-        d.NoteOther("mixed message: " + ex2.Note + " (patient groups stayed on this PC)");
-        return new Decision(true, ex2.Message!, ex2.Note);
+        d.NoteOther("mixed message: " + extraction.Note + " (patient groups stayed on this PC)");
+        return new Decision(true, extraction.Message!, extraction.Note);
       default:
         // The message mixed QC with patient data and the QC part could not be cleanly separated.
         // Quarantine (keep locally) rather than guess or leak patient data.
-        Quarantine.Put(cfg.ConnectionId, protocol, msg, ex2.Note);
+        Quarantine.Put(cfg.ConnectionId, protocol, msg, extraction.Note);
         Interlocked.Increment(ref d.Quarantined);
         d.Error("a QC message mixed with patient data could not be separated; kept on this PC (quarantine), not sent");
-        return new Decision(false, null, "quarantined: " + ex2.Note);
+        return new Decision(false, null, "quarantined: " + extraction.Note);
     }
   }
 
@@ -138,7 +138,7 @@ public static class QcGate
     var parts = SplitMessages(text, out var proto);
     if (parts != null)
     {
-      var keep = new List<string>(); int skipped = 0, quarantined = 0;
+      var keep = new List<string>(); int quarantined = 0;
       foreach (var part in parts)
       {
         // Each split message goes through the full Decide path, so per-message counters and
@@ -149,8 +149,7 @@ public static class QcGate
       }
       if (keep.Count == 0)
         return new Decision(false, null, quarantined > 0 ? "quarantined" : "no QC in file");
-      var join = proto == "hl7v2" ? "\r\n" : "\r\n";
-      return new Decision(true, string.Join(join, keep), $"{keep.Count} QC message(s) of {parts.Count}");
+      return new Decision(true, string.Join("\r\n", keep), $"{keep.Count} QC message(s) of {parts.Count}");
     }
 
     // Tabular exports (CSV/TSV): STRIP personally-identifying COLUMNS first (by header name) so they never

@@ -11,7 +11,7 @@ namespace ZalmeVel.Service.Tap;
 /// <summary>
 /// Delivers captured QC messages from the local spool to talvavio.com. The tap side only writes spool files;
 /// this background worker POSTs them, moves the file to the sent folder on a durable receipt, keeps failures on
-/// disk and retries with backoff (IN-AGENT-009/012). A message on disk survives cloud outages and agent restarts.
+/// disk and retries with backoff. A message on disk survives cloud outages and agent restarts.
 /// </summary>
 public sealed class RawForwarder : BackgroundService
 {
@@ -65,7 +65,7 @@ public sealed class RawForwarder : BackgroundService
     /// <summary>
     /// Queue a tap event for delivery. Returns false when the spool is closed under back-pressure or has run out of
     /// space and the event is therefore lost. Each one must be stated plainly: silent loss is the failure this
-    /// prevents (AGY-010).
+    /// prevents.
     /// </summary>
     public bool Enqueue(SpoolItem item)
     {
@@ -78,7 +78,7 @@ public sealed class RawForwarder : BackgroundService
             }
             try
             {
-                // Unchecked free space let the spool write straight into a full disk (AGY-013).
+                // Unchecked free space let the spool write straight into a full disk.
                 string root = Path.GetPathRoot(Path.GetFullPath(SpoolDir))!;
                 // An empty root, or any error from DriveInfo, skips the space check and the write
                 // is still attempted.
@@ -95,7 +95,7 @@ public sealed class RawForwarder : BackgroundService
             }
             catch { }
             // Identify each message uniquely so a device that replays its buffer after a timeout cannot record the
-            // same message twice (IN-AGENT-012). Keeping the uid on the item makes retries idempotent end to end.
+            // same message twice. Keeping the uid on the item makes retries idempotent end to end.
             string uid = item.uid ?? $"{Environment.MachineName}-{item.connection_id}-{Guid.NewGuid():N}";
             item = item with { uid = uid };
             // Write to a temp name then move: the forwarder never reads a partially-written file. The moment in the
@@ -293,7 +293,7 @@ public sealed class RawForwarder : BackgroundService
         if (item is null) { SetAside(file, "empty spool file"); return Outcome.Dropped; }
 
         // Messages written by an agent that predates this column have no uid yet: mint one now and write it
-        // back, so delivery is retry-safe from this send onwards (CAP-RETRY-02).
+        // back, so delivery is retry-safe from this send onwards.
         if (item.uid is null)
         {
             item = item with { uid = $"{Environment.MachineName}-{item.connection_id}-{Guid.NewGuid():N}" };
@@ -309,7 +309,7 @@ public sealed class RawForwarder : BackgroundService
             catch { return Outcome.Retry; }
         }
 
-        // Never relay the instrument traffic to an address that was not agreed at registration (SEC-002).
+        // Never relay the instrument traffic to an address that was not agreed at registration.
         if (!TrustedHosts.IsTrusted(item.ingest_url, out string trustReason))
         {
             _diag.Event("error", "Upload address refused (" + trustReason + "); message set aside, not sent", item.connection_id);
@@ -350,15 +350,14 @@ public sealed class RawForwarder : BackgroundService
             // on to another address.
             if (s is >= 300 and < 400)
             {
-                // Never follow a redirect automatically - it would carry the Bearer token with it (SEC-002).
+                // Never follow a redirect automatically - it would carry the Bearer token with it.
                 _diag.Event("warn", $"Cloud ingest answered with a redirect ({(int)resp.StatusCode}); not followed. Keeping the message.", item.connection_id);
                 return Outcome.Retry;
             }
             if (resp.IsSuccessStatusCode)
             {
                 _diag.NoteUploaded();
-                // A 200 alone does not say the message is stored: only a durable receipt lets it leave the spool
-                // (CAP-DUR-02, CAP-RETRY-03).
+                // A 200 alone does not say the message is stored: only a durable receipt lets it leave the spool.
                 var receipt = ReceiptOf(body);
                 switch (receipt)
                 {
@@ -381,7 +380,7 @@ public sealed class RawForwarder : BackgroundService
                         return Outcome.Dropped;
                     default:
                         // A 200 with no receipt does not say the message is stored, so the message is kept and
-                        // retried exactly as if the post had failed (CAP-RETRY-02).
+                        // retried exactly as if the post had failed.
                         _diag.Event("warn", $"Cloud answered {(int)resp.StatusCode} without a storage receipt; keeping the message and retrying", item.connection_id);
                         return Outcome.Retry;
                 }
@@ -520,8 +519,7 @@ public sealed class RawForwarder : BackgroundService
     /// <summary>Whether the 200 answer carried a durable receipt that lets the message be deleted or counted.</summary>
     public static bool HasDurableReceipt(string body)
     {
-        var r = ReceiptOf(body);
-        return r is Receipt.Stored or Receipt.Duplicate;
+        return ReceiptOf(body) is Receipt.Stored or Receipt.Duplicate;
     }
 
     /// <summary>
@@ -530,7 +528,7 @@ public sealed class RawForwarder : BackgroundService
     private static string Trunc(string s, int n) => s.Length <= n ? s : s[..n];
 
     /// <summary>
-    /// The uids that have been sent, with the path of the file for each (IN-AGENT-012/013).
+    /// The uids that have been sent, with the path of the file for each.
     /// </summary>
     public static List<(string uid, string path)> SentUids()
     {

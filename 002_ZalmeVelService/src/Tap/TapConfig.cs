@@ -50,7 +50,7 @@ public sealed record TapConfig(long ConnectionId, string Name, string Protocol,
         // HL7v2/TCP, while a non-string or missing pipeline falls through to the protocol default.
         if (dc is { } e && e.TryGetProperty("pipeline", out var p) && p.ValueKind == JsonValueKind.String)
             return string.Equals(p.GetString(), "raw", StringComparison.OrdinalIgnoreCase);
-        // No explicit pipeline. HL7 v2 over TCP → raw: the v0.4.x resident-consumer behaviour (drop self-acks,
+        // No explicit pipeline. HL7 v2 over TCP → raw: the older resident-consumer behaviour (drop self-acks,
         // QRY^R02, transport keepalives) silently dropped most analyzers' query + result messages, so HL7v2
         // over TCP defaults to raw. (An explicit non-"raw" pipeline in driver_config is the only way back.)
         return string.Equals(c.protocol, "HL7v2", StringComparison.OrdinalIgnoreCase) && string.Equals(c.connection_type, "TCP", StringComparison.OrdinalIgnoreCase);
@@ -70,7 +70,7 @@ public sealed record TapConfig(long ConnectionId, string Name, string Protocol,
             if (qr.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.String) ruleValue = v.GetString();
         }
 
-        // v0.5.72 (#178): if the operator has a local Setup override for this serial connection, it wins over the
+        // If the operator has a local Setup override for this serial connection, it wins over the
         // cloud row — local setups shouldn't get clobbered by a dispatch race.
         var db        = DbConfig("db");
         // Overrides are looked up only for SERIAL connections. When one exists, its Baud beats the

@@ -68,7 +68,7 @@ public sealed class TapFramer
     public string LastFraming { get; private set; } = "none";
 
     private readonly bool _hostMode;          // true = tcp_host: we reply with ACK/NAK
-    private TapFramer.Mode _mode = TapFramer.Mode.Idle;
+    private Mode _mode = Mode.Idle;
     private readonly List<byte> _cur = new();
     private readonly StringBuilder _astmMsg = new();
     private readonly List<byte> _trailer = new();
@@ -132,7 +132,7 @@ public sealed class TapFramer
                     {
                         FlushAstm(outp); _cur.Clear(); _mode = Mode.Mllp; LastFraming = "HL7/MLLP";
                     }
-                    else if (b == (byte)'M')    // unframed HL7 (MSH...) follows
+                    else if (b == 'M')    // unframed HL7 (MSH...) follows
                     {                           // with no ENQ/STX at all
                         FlushAstm(outp);
                         _cur.Clear();
@@ -176,14 +176,14 @@ public sealed class TapFramer
                     }
                     else if (b is ETX or ETB)
                     {
-                        var body0 = Decode(_cur);
+                        var body = Decode(_cur);
                         // Before any frame of the session has been accepted, a body that does not
                         // look like an ASTM record is private STX/ETX framing: emit it raw.
-                        if (_lastGoodFn < 0 && !LooksAstm(body0))
-                        { Emit(outp, "raw", body0); _astmMsg.Clear(); LastFraming = "private/STX-ETX"; if (_hostMode) outp.Add(new Output(null, null, new[] { ACK })); _privSkip = 0; _mode = Mode.PrivTrailer; break; }
-                        _frameFn = body0.Length > 0 && body0[0] is >= '0' and <= '7' ? body0[0] - '0' : -1;
+                        if (_lastGoodFn < 0 && !LooksAstm(body))
+                        { Emit(outp, "raw", body); _astmMsg.Clear(); LastFraming = "private/STX-ETX"; if (_hostMode) outp.Add(new Output(null, null, new[] { ACK })); _privSkip = 0; _mode = Mode.PrivTrailer; break; }
+                        _frameFn = body.Length > 0 && body[0] is >= '0' and <= '7' ? body[0] - '0' : -1;
                         _frameRaw = _cur.ToArray();
-                        _frameText = _frameFn < 0 ? body0 : body0[1..];
+                        _frameText = _frameFn < 0 ? body : body[1..];
                         _frameEnd = b; _trailer.Clear(); _trailerLeft = 4;
                         _mode = Mode.AstmTrailer;
                     }
@@ -220,8 +220,8 @@ public sealed class TapFramer
                     _cur.Add(b);
                     if (b is CR or LF)   // at each line end, check whether the last record is the terminator
                     {
-                        var hdr = Decode(_cur);
-                        var t = hdr.TrimEnd('\r', '\n');
+                        var text = Decode(_cur);
+                        var t = text.TrimEnd('\r', '\n');
                         var lastBreak = t.LastIndexOfAny(new[] { '\r', '\n' });
                         var rec = (lastBreak < 0 ? t : t[(lastBreak + 1)..]);   // current record only
                         if (rec.Length < 2) break;
@@ -230,7 +230,7 @@ public sealed class TapFramer
                             if (!char.IsDigit(rec[0])) break;
                             if (!rec[1..].StartsWith("L|")) break;
                         }
-                        Emit(outp, "astm_e1394", hdr);
+                        Emit(outp, "astm_e1394", text);
                         _cur.Clear(); _mode = Mode.Idle; LastFraming = "ASTM/unframed";
                     }
                     break;
@@ -314,10 +314,10 @@ public sealed class TapFramer
 
     private void CloseFrame(List<Output> outp)
     {
-        var ok = Encoding.ASCII.GetString(_trailer.ToArray()).Trim().ToUpperInvariant();
+        var received = Encoding.ASCII.GetString(_trailer.ToArray()).Trim().ToUpperInvariant();
         var calc = AstmChecksum(_frameRaw, _frameEnd);
-        bool strict = ok.Length < 2 || ok[..2] == calc;   // missing field tolerated
-        if (!strict)
+        bool checksumOk = received.Length < 2 || received[..2] == calc;   // missing field tolerated
+        if (!checksumOk)
         {
             ChecksumErrors++;
             if (_hostMode) outp.Add(new Output(null, null, new[] { NAK }));
