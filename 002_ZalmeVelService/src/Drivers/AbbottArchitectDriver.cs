@@ -74,7 +74,7 @@ public sealed class AbbottArchitectDriver : IDriver
                     var testRaw = AstmFields.Component(f, 2, 3) ?? "";
                     var result = AstmFields.At(f, 3) ?? "";
                     var unit = AstmFields.At(f, 4);
-                    var refR = AstmFields.At(f, 6);
+                    var flag = AstmFields.At(f, 6);
                     var ts = AstmFields.At(f, 12);
                     // Non-numeric results such as flags leave ResultNum null, with no exception.
                     var num = decimal.TryParse(result, NumberStyles.Number, CultureInfo.InvariantCulture, out var n)
@@ -91,7 +91,7 @@ public sealed class AbbottArchitectDriver : IDriver
                         SampleId: sample,
                         ResultValue: num,
                         ResultUnit: unit,
-                        ResultFlags: refR,
+                        ResultFlags: flag,
                         OperatorId: null,
                         QcContext: qc ? new QcContext(sample, null, "Abbott") : null,
                         EventContext: null,

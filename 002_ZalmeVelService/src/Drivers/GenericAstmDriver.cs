@@ -46,7 +46,7 @@ public sealed class GenericAstmDriver : IDriver
                     var testRaw = f.Length > 2 ? f[2].TrimStart('^') : "";
                     var analyzerValue = f.Length > 3 ? f[3] : "";
                     var unit = f.Length > 4 ? f[4] : null;
-                    var refR = f.Length > 6 ? f[6] : null;
+                    var flag = f.Length > 6 ? f[6] : null;
                     // A missing or malformed timestamp gives the receive time, so the message id
                     // differs on every resend.
                     var ts = f.Length > 12 ? ParseAstmTs(f[12]) : DateTimeOffset.UtcNow;
@@ -66,7 +66,7 @@ public sealed class GenericAstmDriver : IDriver
                         SampleId: currentSample,
                         ResultValue: numeric,
                         ResultUnit: unit,
-                        ResultFlags: refR,
+                        ResultFlags: flag,
                         OperatorId: null,
                         QcContext: isQc ? new QcContext(currentSample, null) : null,
                         EventContext: null,

@@ -59,10 +59,10 @@ public sealed class MindrayBcDriver : IDriver
                     currentSampleId = AstmFields.At(f, 2);
                     // A new sample starts without lot and level; only its own Z record sets them.
                     qcLot = null; qcLevel = null;
-                    var specType = AstmFields.At(f, 11) ?? "";
-                    // Specimen type "Q" marks QC; otherwise the connection's sample-ID pattern may
+                    var actionCode = AstmFields.At(f, 11) ?? "";
+                    // Action code "Q" marks QC; otherwise the connection's sample-ID pattern may
                     // still mark it.
-                    isQc = specType.Equals("Q", StringComparison.OrdinalIgnoreCase);
+                    isQc = actionCode.Equals("Q", StringComparison.OrdinalIgnoreCase);
                     if (!isQc && ctx.QcSampleIdPattern is not null && currentSampleId is not null)
                     {
                         // A pattern that does not compile leaves the sample as non-QC instead of
@@ -89,7 +89,7 @@ public sealed class MindrayBcDriver : IDriver
 
                     // Value is read with '.' as the decimal point on any PC; text that does not parse
                     // gives a null value but the result is still emitted.
-                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : null;
 
                     // The ID joins connection, sample, test and timestamp; two R records with the
                     // same test and timestamp in one sample give the same ID.

@@ -55,11 +55,11 @@ public sealed class RocheCobasDriver : IDriver
             {
                 case "O":
                     currentSampleId  = AstmFields.At(f, 2);
-                    var specType     = AstmFields.At(f, 11) ?? "";
-                    isQc             = specType.Equals("Q", StringComparison.OrdinalIgnoreCase);
-                    // Specimen type "C" marks a calibrator; its results are skipped below rather
+                    var actionCode   = AstmFields.At(f, 11) ?? "";
+                    isQc             = actionCode.Equals("Q", StringComparison.OrdinalIgnoreCase);
+                    // Action code "C" marks a calibrator; its results are skipped below rather
                     // than reported as QC or unknown.
-                    isCalibrator     = specType.Equals("C", StringComparison.OrdinalIgnoreCase);
+                    isCalibrator     = actionCode.Equals("C", StringComparison.OrdinalIgnoreCase);
                     // The sample-ID pattern is only tried when the specimen type named neither QC
                     // nor calibrator.
                     if (!isQc && !isCalibrator && ctx.QcSampleIdPattern is not null && currentSampleId is not null)
@@ -110,7 +110,7 @@ public sealed class RocheCobasDriver : IDriver
                     var ts   = AstmFields.At(f, 12);
 
                     // Unparsable values become null while the result is still emitted.
-                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : null;
 
                     // Records sharing sample, test and timestamp produce the same ID.
                     outList.Add(new NormalizedMessage(

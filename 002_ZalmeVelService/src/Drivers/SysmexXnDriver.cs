@@ -83,9 +83,9 @@ public sealed class SysmexXnDriver : IDriver
 
                 case "O":
                     currentSampleId = AstmFields.At(f, 2);
-                    var specType    = AstmFields.At(f, 11);
-                    // Specimen type "Q" only ever turns QC on; it never turns it back off.
-                    if (string.Equals(specType, "Q", StringComparison.OrdinalIgnoreCase)) isQc = true;
+                    var actionCode  = AstmFields.At(f, 11);
+                    // Action code "Q" only ever turns QC on; it never turns it back off.
+                    if (string.Equals(actionCode, "Q", StringComparison.OrdinalIgnoreCase)) isQc = true;
                     if (!isQc && ctx.QcSampleIdPattern is not null && currentSampleId is not null)
                     {
                         try { isQc = Regex.IsMatch(currentSampleId, ctx.QcSampleIdPattern); } catch { }
@@ -119,7 +119,7 @@ public sealed class SysmexXnDriver : IDriver
                     var ts   = AstmFields.At(f, 12);
 
                     // Values that do not parse are kept as null rather than dropping the result.
-                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 
                     outList.Add(new NormalizedMessage(
                         $"SYSMEX-{ctx.ConnectionId}-{currentSampleId}-{test}-{ts}",

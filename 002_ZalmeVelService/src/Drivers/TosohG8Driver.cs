@@ -26,10 +26,10 @@ public sealed class TosohG8Driver : IDriver
             {
                 case "O":
                     currentSampleId = AstmFields.At(f, 2);
-                    var specType    = AstmFields.At(f, 11) ?? "";
-                    // QC is specimen type "Q" or a sample ID starting with "QC", in any case; no
+                    var actionCode  = AstmFields.At(f, 11) ?? "";
+                    // QC is action code "Q" or a sample ID starting with "QC", in any case; no
                     // configured pattern is used here.
-                    isQc = specType.Equals("Q", StringComparison.OrdinalIgnoreCase)
+                    isQc = actionCode.Equals("Q", StringComparison.OrdinalIgnoreCase)
                            || (currentSampleId?.StartsWith("QC", StringComparison.OrdinalIgnoreCase) ?? false);
                     break;
 
@@ -64,7 +64,7 @@ public sealed class TosohG8Driver : IDriver
                     var unit = AstmFields.At(f, 4);
                     var ts   = AstmFields.At(f, 12);
                     // Unparsable values become null; no flag field is read for this analyzer.
-                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
+                    decimal? value = decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 
                     // Results with the same sample, test and timestamp share one ID.
                     outList.Add(new NormalizedMessage(

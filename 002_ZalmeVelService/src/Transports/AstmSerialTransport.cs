@@ -143,7 +143,7 @@ public sealed class AstmSerialTransport : IBidirectionalTransport
                         // Each accepted ETX frame ends with CR (added when the frame text lacks it), so
                         // the emitted message is a CR-separated list of records; after ETB the record
                         // goes on in the next frame.
-                        if (b == ETX && frameBytes[^1] != (byte)'\r') working.Append('\r');
+                        if (b == ETX && frameBytes[^1] != CR) working.Append('\r');
                         Write(ACK);
                     }
                     else

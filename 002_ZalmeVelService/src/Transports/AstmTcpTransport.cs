@@ -185,8 +185,8 @@ public sealed class AstmTcpTransport : IBidirectionalTransport
         // The sum is reduced to its low byte and written as two hex digits, so a sum of 0x1A3
         // becomes "A3"; the comparison ignores case.
         var computed = (sum & 0xFF).ToString("X2");
-        var expected = $"{(char)c1}{(char)c2}";
-        return string.Equals(computed, expected, StringComparison.OrdinalIgnoreCase);
+        var received = $"{(char)c1}{(char)c2}";
+        return string.Equals(computed, received, StringComparison.OrdinalIgnoreCase);
     }
 
     public async Task WriteAsync(string framedMessage, CancellationToken ct)

@@ -146,13 +146,13 @@ public sealed class Poct1HttpsTransport : ITransport, IAsyncDisposable
             File.Move(file + ".tmp", file);
             // bounded wait for queue space; under storm, refuse with 503 rather than
             // ack something that was not queued
-            bool q;
-            try { using var w = CancellationTokenSource.CreateLinkedTokenSource(ct); w.CancelAfter(TimeSpan.FromSeconds(10)); await _files.Writer.WriteAsync(file, w.Token); q = true; }
-            catch { q = false; }
+            bool queued;
+            try { using var w = CancellationTokenSource.CreateLinkedTokenSource(ct); w.CancelAfter(TimeSpan.FromSeconds(10)); await _files.Writer.WriteAsync(file, w.Token); queued = true; }
+            catch { queued = false; }
             // The file is removed so that a message the analyzer was told failed is not delivered
             // later by recovery.
-            if (!q) { try { File.Delete(file); } catch { } Reply(ctx, HttpStatusCode.ServiceUnavailable); return; }
-            ctx.Response.StatusCode = 202;
+            if (!queued) { try { File.Delete(file); } catch { } Reply(ctx, HttpStatusCode.ServiceUnavailable); return; }
+            ctx.Response.StatusCode = (int)HttpStatusCode.Accepted;
             var ack = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><ack status=\"accepted\"/>");
             await ctx.Response.OutputStream.WriteAsync(ack, cts.Token);
             ctx.Response.Close();
