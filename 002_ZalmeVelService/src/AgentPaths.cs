@@ -18,7 +18,7 @@ public static class AgentPaths
         get
         {
             // Off Windows the data directory is always per-user.
-            if (!OperatingSystem.IsWindows()) return false; // non-Windows dev always user-local
+            if (!OperatingSystem.IsWindows()) return false;
             // A null ProcessPath counts as not under WindowsApps, so it falls into machine mode.
             return (Environment.ProcessPath ?? "").IndexOf(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase) < 0;
         }
@@ -41,7 +41,6 @@ public static class AgentPaths
                 var root = MachineMode
                     ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                     : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                // The folder name here is ZalmeVel, whatever the summary text says.
                 d = Path.Combine(root, "ZalmeVel");
             }
             // Every read creates the directory, so callers may write into it immediately; this can
